@@ -1,0 +1,17 @@
+using System.CodeDom.Compiler;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace IxleTo
+{
+    public partial class LorsaliaLogo : UserControl
+    {
+        /// <summary>
+        /// Logo control built only from its XAML; it has no logic of its own.
+        /// </summary>
+        public LorsaliaLogo()
+        {
+            InitializeComponent();
+        }
+    }
+}
