@@ -67,13 +67,6 @@ namespace IxleTo
 
 		private static string ERDP_DEBUG_MODE_ENV = "ERDP_DEBUG_MODE";
 
-		private enum ProxyModeType
-		{
-			Off = 0,
-			Auto = 1,
-			Manual = 2
-		}
-
 		private bool ValidateServerCertficate(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors sslPolicyErrors)
 		{
 			if (sslPolicyErrors == SslPolicyErrors.None)

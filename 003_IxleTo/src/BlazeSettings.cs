@@ -657,6 +657,14 @@ namespace IxleTo
                 "'full address' must be present in the blaze file");
         }
 
+        /// <summary>
+        /// The inverse of SetBlazeFileContent: one "key:t:value" line per entry, CRLF-ended.
+        /// </summary>
+        public string GetBlazeFileContent()
+        {
+            return string.Concat(m_BlazeDict.Select(entry => entry.Key + ":" + entry.Value + "\r\n"));
+        }
+
         internal string GetTsAgentVariable(string variableName)
         {
             string value;

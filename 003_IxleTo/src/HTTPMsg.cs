@@ -25,11 +25,10 @@ namespace IxleTo
         public static readonly Version ServerHttpVersion = HttpVersion.Version11;
 
         /// <summary>
-        /// Environment.NewLine is "\r\n" on Windows, so the terminator is the 4-byte CRLFCRLF that
-        /// ends HTTP headers.
+        /// The 4-byte CRLFCRLF that ends HTTP headers on every platform.
         /// </summary>
         public static readonly byte[] HeaderTerminator =
-            Charset.GetBytes(Environment.NewLine + Environment.NewLine);
+            Charset.GetBytes("\r\n\r\n");
 
         public static readonly byte[] _100ContinueRespond;
 

@@ -23,6 +23,7 @@ namespace IxleTo
     public class IxleToVM : INotifyPropertyChanged, IDisposable
     {
         System.Threading.Timer m_AppStartTimer;
+        NamedPipeClient m_client;
         Semaphore m_MapDesktopSemaphore;
         Semaphore m_MapMyDocumentsSemaphore;
         char m_MyDesktopDrive;
@@ -220,11 +221,14 @@ namespace IxleTo
             Controller.OnRemoteProgramResult += HandleRemoteProgramResult;
 
             // Spanning is allowed only when every screen shares the first screen's height and top
-            // edge.
+            // edge (a row) or its width and left edge (a column).
             int h = Screen.AllScreens.First().Bounds.Height;
             int t = Screen.AllScreens.First().Bounds.Top;
+            int w = Screen.AllScreens.First().Bounds.Width;
+            int l = Screen.AllScreens.First().Bounds.Left;
             bool multiMon = Screen.AllScreens.Count() > 1;
-            bool match = Screen.AllScreens.All(s => s.Bounds.Height == h && s.Bounds.Top == t);
+            bool match = Screen.AllScreens.All(s => s.Bounds.Height == h && s.Bounds.Top == t)
+                || Screen.AllScreens.All(s => s.Bounds.Width == w && s.Bounds.Left == l);
             bool spanMonitors = Controller.UseMultiMon == MonitorForRemoteSession.SpanAll|| Controller.UseMultiMon == MonitorForRemoteSession.UseAll;
             DebuggingEx.VerboseDebugMessage($"{Controller.UseMultiMon} {multiMon} {match} {spanMonitors}");
             // UseAll needs more than one screen. SpanAll also needs the screens to line up. A span
@@ -352,18 +356,18 @@ namespace IxleTo
         /// <summary>
         /// Hands the alternate shell's program, arguments and directory to another session over the
         /// controller's named pipe. It returns false outside remote application mode or when
-        /// sending fails.
+        /// sending fails. The client is kept so Dispose can release it.
         /// </summary>
         internal bool LaunchSeamlessInOtherSession()
         {
             if (Controller.RemoteApplicationMode)
             {
-                var pipe = new NamedPipeClient(Controller.m_PipeName);
+                m_client = new NamedPipeClient(Controller.m_PipeName);
                 string exeName = CommandLineParser.CommandLineProgram(Controller.AlternateShell);
                 string args = CommandLineParser.CommandLineArgs(Controller.AlternateShell);
                 string dir = Controller.AlternateShellDir;
                 string connectionName = Controller.RDP_WCConnectionName;
-                if (pipe.SendSeamlessDataOnNamedPipe(exeName, args, dir, connectionName))
+                if (m_client.SendSeamlessDataOnNamedPipe(exeName, args, dir, connectionName))
                 {
                     return true;
                 }
@@ -522,6 +526,13 @@ namespace IxleTo
             }
         }
 
+        bool m_sessionSwitch;   //Set to true if user has switched session in multi-session desktops
+        public bool SessionSwitched
+        {
+            get { return m_sessionSwitch; }
+            set { m_sessionSwitch = value; }
+        }
+
         internal event EventHandler CloseApp;
         /// <summary>
         /// An lError of 0 means success and leaves the screen unchanged.
@@ -563,8 +574,8 @@ namespace IxleTo
             bool wasConnected = Connected;
             ConnectingSpinnerVisibility = Visibility.Hidden;
             ConnectingState = "Could not connect to ";
-            ConnectingState += (Controller.ProxyMode != Lorsalia.ProxyModeEnum.none ? "Proxy" : "");
-            ConnectingState += (Controller.ProxyMode != Lorsalia.ProxyModeEnum.none && Controller.UseESG ? "/" : "");
+            ConnectingState += (Controller.ProxyMode != (int)ProxyModeType.MODE_DIRECT ? "Proxy" : "");
+            ConnectingState += (Controller.ProxyMode != (int)ProxyModeType.MODE_DIRECT && Controller.UseESG ? "/" : "");
             ConnectingState += (Controller.UseESG ? "Lorsalia Secure Gateway " : "");
             ConnectingState += " Server Check:\n1. Network connectivity\n2. servers are running";
             ConnectingState += (!wasConnected ? "\n3.IPs / Ports are correctly configured" : "");
@@ -675,6 +686,16 @@ namespace IxleTo
             {
                 Controller.Dispose();
                 Controller = null;
+            }
+            // The semaphores are disposed after ReleaseMappedDrives, which uses them.
+            if (disposing)
+            {
+                m_MapDesktopSemaphore?.Dispose();
+                m_MapDesktopSemaphore = null;
+                m_MapMyDocumentsSemaphore?.Dispose();
+                m_MapMyDocumentsSemaphore = null;
+                m_client?.Dispose();
+                m_client = null;
             }
         }
         ~IxleToVM()

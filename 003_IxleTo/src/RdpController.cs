@@ -354,7 +354,6 @@ namespace IxleTo
         }
         private object m_Ocx = null;
 
-        private SupportedApis m_ClientSide;
         private SupportedApis m_ServerSide;
 
         public int InitialSessionWidth { get; set; }
@@ -1387,7 +1386,7 @@ namespace IxleTo
                     Client7.UserName = Username;
                     if (XPassword != null)
                     {
-                        Client7.AdvancedSettings2.ClearTextPassword = RdpDataProvider.RdpData(XPassword);
+                        Client7.AdvancedSettings2.ClearTextPassword = XteaEncryptor.Decrypt(XPassword);
                     }
                     else
                     {

@@ -1,0 +1,22 @@
+using System.Diagnostics;
+using System.IO;
+
+namespace Lorsalia.RdpWebConnector.OtherAdmin
+{
+    public static class RdpWcUtils
+    {
+        /// <summary>
+        /// The log file of this Windows session: %TEMP%\RdpWc\RdpWc_&lt;session id&gt;.log.
+        /// </summary>
+        public static string SessionLogFileFullName
+        {
+            get
+            {
+                using (Process process = Process.GetCurrentProcess())
+                {
+                    return Path.Combine(Path.GetTempPath(), "RdpWc", "RdpWc_" + process.SessionId + ".log");
+                }
+            }
+        }
+    }
+}
