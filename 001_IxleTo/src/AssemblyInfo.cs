@@ -31,3 +31,5 @@ using System.Windows;
 #else
 [assembly: AssemblyVersion("7.0.0.0")]
 #endif
+
+[assembly: InternalsVisibleTo("IxleTo.Tests")]
