@@ -13,7 +13,8 @@ namespace IxleTo
     ///   &lt;name&gt;.blaze   one file per setting, its blaze text (BlazeSettings.GetBlazeFileContent),
     ///                  the name escaped with Uri.EscapeDataString (no ':' in file names);
     ///   Current.txt    the name of the current setting.
-    /// A setting without a full address has no name and is not saved.
+    /// A setting without a full address has no name and is not saved. The entries are written as
+    /// they are, so a gateway password entered in the window is kept in plain text.
     /// </summary>
     public class SavedSettings
     {
@@ -61,6 +62,7 @@ namespace IxleTo
                     Debugging.DebugMessage("Ignoring saved settings " + file + ": " + ex.Message);
                     continue;
                 }
+                RestoreProgramStart(settings);
                 settings.GetSettingsNames = Names;
                 Settings.Add(settings);
                 if (IsNamed(settings, currentName))
@@ -94,6 +96,22 @@ namespace IxleTo
                 file.DeleteFileIfPossible();
             }
             File.WriteAllText(Path.Combine(Folder, CurrentFileName), Current?.FullAddress ?? "");
+        }
+
+        /// <summary>
+        /// BlazeSettings.UiProgramStart is kept only in memory; without this a saved seamless or
+        /// application setting would show as "Desktop" while still starting its program. It is read
+        /// back from the entries its setter wrote, and the program text is moved into place again.
+        /// </summary>
+        private static void RestoreProgramStart(BlazeSettings settings)
+        {
+            string program = settings.DesktopApplication ?? settings.AlternateShell;
+            settings.UiProgramStart = settings.DesktopApplication != null ? UiProgramStartType.DesktopApplication
+                : settings.RemoteAppWithoutTsAgent ? UiProgramStartType.RemoteApp
+                : settings.RemoteApplicationMode ? UiProgramStartType.Seamless
+                : settings.AlternateShell != null ? UiProgramStartType.AlternateShell
+                : UiProgramStartType.None;
+            settings.UiAlternateShell = program;
         }
 
         private static bool IsNamed(BlazeSettings settings, string name)
