@@ -1,0 +1,274 @@
+using System;
+using System.IO;
+using System.IO.Pipes;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Xml.Linq;
+using Lorsalia.Utilities.Generic;
+using Microsoft.Win32;
+using Xunit;
+
+namespace IxleTo.Tests
+{
+    // App derives from WPF's Application, which Mono lacks, so App can't even be loaded here: these tests
+    // run the pieces App.DoStartup calls, with the inputs App gives them.
+    public class StartupTests
+    {
+        // Fields filled the way App.DoStartup declares these options.
+        string m_ProxyPassword;
+        int m_ProxyMode;
+        int m_X = int.MinValue;
+        bool m_MultiMon = true;
+        bool m_Kerberos;
+        UrlSchemeRegistration m_UriRegistration;
+
+        CommandLineParser Parser(StringWriter output)
+        {
+            var description = new CommandDescription
+            {
+                Options = CommandLineParser.Options(CommandLineOption.Create(this, () => m_ProxyMode, "proxy mode", "proxy-mode"),
+                    CommandLineOption.Create(this, () => m_ProxyPassword, "Proxy Password", "proxy-password"),
+                    CommandLineOption.Create(this, () => m_X, "Window position if not in full screen mode"),
+                    CommandLineOption.Create(this, () => m_MultiMon, "Use all the monitors"),
+                    CommandLineOption.Create(this, () => m_Kerberos, "Enable Kerberos", null, CommandOptionFlag.BreakingChange),
+                    CommandLineOption.Create(this, () => m_UriRegistration, "Register URI scheme")),
+                MinArgs = 0,
+                MaxArgs = 1,
+                Description = "[options]* [blazeFile]"
+            };
+            return new CommandLineParser(null, description) { Output = output };
+        }
+
+        [Fact]
+        public void CommandLineKeepsColonsInValuesAndTheUriAsTheFile()
+        {
+            var parser = Parser(new StringWriter());
+            Assert.True(parser.Execute(new[] { "/proxy-mode:2", "/proxy-password:a:b;c", "/X:-100", "/MultiMon:false", "-kerberos", "IxleTo:AbC/+=" }));
+            Assert.Equal(2, m_ProxyMode);
+            Assert.Equal("a:b;c", m_ProxyPassword);
+            Assert.Equal(-100, m_X);
+            Assert.False(m_MultiMon);
+            Assert.True(m_Kerberos);
+            Assert.Equal(new[] { "IxleTo:AbC/+=" }, parser.CurrentArguments);
+        }
+
+        [Theory]
+        [InlineData("a.blaze b.blaze", "Expected 0 to 1 arguments but got 2")]
+        [InlineData("/X:abc", "Invalid value for option /X:abc")]
+        [InlineData("/X", "Option /X needs a value")]
+        [InlineData("/MultiMon:yes", "Invalid value for option /MultiMon:yes")]
+        [InlineData("/UriRegistration:7", "Invalid value for option /UriRegistration:7")]
+        public void BadCommandLineGivesTheErrorAndTheUsage(string commandLine, string error)
+        {
+            var output = new StringWriter();
+            Assert.False(Parser(output).Execute(commandLine.Split(' ')));
+            Assert.StartsWith(error, output.ToString());
+            Assert.Contains("/UriRegistration:{Default|CurrentUser|LocalMachine}  Register URI scheme", output.ToString());
+            Assert.Contains("Enable Kerberos (breaking change)", output.ToString());
+        }
+
+        [Fact]
+        public void WebConnectBlazeFileIsReadAndCanBeDeleted()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "IxleTo-" + Guid.NewGuid() + ".blaze");
+            File.WriteAllText(path, "full address:s:srv01:3390\r\nwc client:i:1\r\nusername:s:bob\r\n");
+            var settings = new BlazeSettings();
+            settings.SetBlazeFileContent(File.ReadAllText(path));
+            Assert.True(settings.WcClient);
+            Assert.Null(settings.BlazePassword);
+            Assert.True(path.DeleteFileIfPossible());
+            Assert.False(File.Exists(path));
+        }
+
+        // App.CheckDigitalSignature's calls, with the inputs it gives them (it runs when the file has an x password).
+        static bool SignatureHolds(BlazeSettings s)
+        {
+            DateTime expiry = ConnectAccessSharedUtils.BlazeSignDateDecode(s.ExpirationTime);
+            var signatures = ConnectAccessSharedUtils.BlazeSign(s.DigitalSignatureVersion, "<blaze-share-code>", s.Username, s.FullAddress,
+                s.AlternateShell.EmptyAsNull() ?? s.XrdpAlternateShell.EmptyAsNull(), expiry);
+            bool match = !string.IsNullOrEmpty(s.DigitalSignature2) ? s.DigitalSignature2 == signatures.Item2 : s.DigitalSignature == signatures.Item1;
+            return match && DateTime.UtcNow <= expiry;
+        }
+
+        [Theory]
+        [InlineData("digital signature2:s:4f2a9c0d1e")]
+        [InlineData("digital signature:s:T2ZmZXJlZA==")]
+        public void SignatureThatDoesNotMatchIsRefused(string signatureLine)
+        {
+            var settings = new BlazeSettings();
+            settings.SetBlazeFileContent("full address:s:srv01\r\nusername:s:bob\r\nx password:s:0a1b\r\nexpiration time:s:4102444800\r\n"
+                + "digital signature version:s:2\r\n" + signatureLine + "\r\n");
+            Assert.False(SignatureHolds(settings));
+        }
+
+        [Theory]
+        [InlineData("4102444800", 2100)]
+        [InlineData("946684800", 2000)]
+        [InlineData("soon", 1)]
+        [InlineData(null, 1)]
+        public void ExpirationDecodesToItsUtcTimeAndBadTextHasExpired(string text, int year)
+        {
+            DateTime expiry = ConnectAccessSharedUtils.BlazeSignDateDecode(text);
+            Assert.Equal(year == 1 ? DateTime.MinValue : new DateTime(year, 1, 1, 0, 0, 0, DateTimeKind.Utc), expiry);
+            Assert.Equal(year == 2100, DateTime.UtcNow <= expiry);
+        }
+
+        // Encrypts as SimpleEncryptor documents it, with a test key of our own.
+        static string Protect(string text, string key, byte[] entropy)
+        {
+            byte[] aesKey;
+            using (var derive = new Rfc2898DeriveBytes(key, entropy, 10000))
+            {
+                aesKey = derive.GetBytes(32);
+            }
+            byte[] iv = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
+            using (Aes aes = Aes.Create())
+            using (ICryptoTransform encryptor = aes.CreateEncryptor(aesKey, iv))
+            {
+                byte[] plain = Encoding.UTF8.GetBytes(text);
+                return Convert.ToBase64String(iv.Concat(encryptor.TransformFinalBlock(plain, 0, plain.Length)).ToArray());
+            }
+        }
+
+        [Fact]
+        public void UriDecryptsToTheFourFieldsAndAnotherKeyFails()
+        {
+            byte[] entropy = Encoding.UTF8.GetBytes("test-entropy");
+            string uri = "IxleTo:" + Protect("1;11.1.1.0;arg;https://localhost:8443/s.blaze", "test-key", entropy);
+            string[] fields = new SimpleEncryptor("test-key", entropy).DecryptString(uri.Substring("IxleTo".Length + 1)).Split(';');
+            Assert.Equal(new[] { "1", "11.1.1.0", "arg", "https://localhost:8443/s.blaze" }, fields);
+            Assert.Throws<CryptographicException>(() => new SimpleEncryptor("other-key", entropy).DecryptString(uri.Substring(7)));
+        }
+
+        [Fact]
+        public void CertificateListsSavedAsUtf8AreReadBack()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "IxleTo-" + Guid.NewGuid() + ".xml");
+            try
+            {
+                var document = new XDocument(new XElement("CertificateSettings", new XElement("Reject", "bad.example:443")));
+                document.Root.Add(new XElement("Accept", "localhost:8443"));
+                document.SaveUtf8(path);
+                Assert.Equal((byte)'<', File.ReadAllBytes(path)[0]);
+                XElement root = XDocument.Load(path).Root;
+                Assert.Contains(root.Descendants("Accept"), a => a.Value.EqualsInvariantIgnoreCase("LocalHost:8443"));
+                Assert.Contains(root.Descendants("Reject"), a => a.Value.EqualsInvariantIgnoreCase("bad.example:443"));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Theory]
+        [InlineData(UrlSchemeRegistration.CurrentUser)]
+        [InlineData(UrlSchemeRegistration.LocalMachine)]
+        public void UriRegistrationWritesTheProtocolKeysInTheNamedHive(UrlSchemeRegistration registration)
+        {
+            RegistryKey hive = registration == UrlSchemeRegistration.CurrentUser ? Registry.CurrentUser : Registry.LocalMachine;
+            RegistryKey other = registration == UrlSchemeRegistration.CurrentUser ? Registry.LocalMachine : Registry.CurrentUser;
+            string scheme = "IxleToTest" + registration;
+            try
+            {
+                UriScheme.RegisterUriScheme(registration, scheme, "IxleTo Protocol", "/opt/IxleTo/IxleTo.exe", "\"%1\"");
+                using (RegistryKey key = hive.OpenSubKey(@"Software\Classes\" + scheme))
+                {
+                    Assert.Equal("URL:IxleTo Protocol", key.GetValue(""));
+                    Assert.Equal("", key.GetValue("URL Protocol"));
+                    Assert.Equal("\"/opt/IxleTo/IxleTo.exe\" \"%1\"", key.OpenSubKey(@"shell\open\command").GetValue(""));
+                }
+                Assert.Null(other.OpenSubKey(@"Software\Classes\" + scheme));
+            }
+            finally
+            {
+                hive.DeleteSubKeyTree(@"Software\Classes\" + scheme, false);
+                other.DeleteSubKeyTree(@"Software\Classes\" + scheme, false);
+            }
+        }
+
+        [Theory]
+        [InlineData("", true)]
+        [InlineData("blaze password:s:pw\r\n", false)]
+        [InlineData("blaze password:s:pw\r\nx password:s:0a1b\r\n", true)]
+        [InlineData("use lorsalia secure gateway:i:1\r\nloadbalanceinfo:s:lb\r\n", false)]
+        public void CheckEventAsksTheControllerWhetherTheFileIsSupported(string lines, bool supported)
+        {
+            var settings = new BlazeSettings();
+            settings.SetBlazeFileContent("full address:s:srv01\r\n" + lines);
+            var controller = new RdpController(new Rect(0, 0, 1920, 1080));
+            controller.SetBlazeFileContent(settings);
+            // Mono gives the kernel's version as the OS version; below 6.1 nothing is supported.
+            Assert.Equal(supported && RdpController.OsVersion >= new Version(6, 1), controller.BlazeFileSupported());
+        }
+
+        [Fact]
+        public void AccessPadGetsTheConnectionMessageOverItsPipe()
+        {
+            var settings = new BlazeSettings();
+            string pid = Guid.NewGuid().ToString("N");
+            settings.SetBlazeFileContent("full address:s:srv01\r\nwc client:i:1\r\nblaze password:s:pw\r\nAP host:s:ws1\r\nAP user:s:bob\r\nAP pid:s:" + pid
+                + "\r\nAP connection:s:a\u20ac\r\n");
+            // App.CreateAccessPadConnectionForWebConnect names the pipe after the AccessPad's host, user and pid.
+            using (var server = new NamedPipeServerStream("Blazews1_bob_" + pid))
+            using (var client = new NamedPipeClientStream("Blaze" + settings.AccessPadHost + "_" + settings.AccessPadUser + "_" + settings.AccessPadPid))
+            {
+                Task accept = server.WaitForConnectionAsync();
+                client.Connect(3000);
+                Assert.True(accept.Wait(3000));
+                // App.SendWebConnectMessage: a length placeholder, the message, then the length written over the placeholder.
+                using (var message = new MemoryStream())
+                {
+                    QDataStreamHelper.Write(message, 0);
+                    QDataStreamHelper.Write(message, 'C');
+                    QDataStreamHelper.WriteUnicode(message, settings.AccessPadConnection);
+                    QDataStreamHelper.WriteUnicode(message, settings.AccessPadConnectionTarget);
+                    int length = (int)message.Length;
+                    message.Seek(0, SeekOrigin.Begin);
+                    QDataStreamHelper.Write(message, length - 4);
+                    client.Write(message.GetBuffer(), 0, length);
+                    client.Flush();
+                }
+                var received = new byte[18];
+                for (int read = 0; read < received.Length;)
+                {
+                    read += server.Read(received, read, received.Length - read);
+                }
+                Assert.Equal("00-00-00-0E-00-43-00-00-00-04-00-61-20-AC-FF-FF-FF-FF", BitConverter.ToString(received));
+            }
+        }
+
+        [Fact]
+        public void ErrorsRenderTheirMessageChainAndTheLogAddsTheStacks()
+        {
+            Exception error;
+            try
+            {
+                try
+                {
+                    throw new IOException("disk gone");
+                }
+                catch (Exception inner)
+                {
+                    throw new InvalidOperationException("Cannot load", inner);
+                }
+            }
+            catch (Exception e)
+            {
+                error = e;
+            }
+            Assert.Equal("Cannot load" + Environment.NewLine + "disk gone", TranslationDatabase.Render(error).Chomp());
+            string log = TranslationDatabase.Render(error, null, "en-us", renderStackTrace: true);
+            Assert.StartsWith("System.InvalidOperationException: Cannot load", log);
+            Assert.Contains("System.IO.IOException: disk gone", log);
+            Assert.Contains(nameof(ErrorsRenderTheirMessageChainAndTheLogAddsTheStacks), log);
+
+            // A blaze file without a full address is a user error: no stack, so ShowException writes no log for it.
+            var missing = Assert.ThrowsAny<ApplicationExceptionNoStack>(() => new BlazeSettings().SetBlazeFileContent("username:s:bob\r\n"));
+            Assert.Equal(missing.GetType().FullName + ": 'full address' must be present in the blaze file" + Environment.NewLine,
+                TranslationDatabase.Render(missing, null, "en-us", renderStackTrace: true));
+        }
+    }
+}
