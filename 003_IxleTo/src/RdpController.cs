@@ -374,7 +374,8 @@ namespace IxleTo
         #endregion
 
         #region Supported APis
-        private bool m_CurrentSessionSupportsUpdateDisplaySettings;
+        // Both session flags start true and are cleared only when the call fails (ResizeRdpSession).
+        private bool m_CurrentSessionSupportsUpdateDisplaySettings = true;
 
         private bool UpdateDisplaySettingsCanBeUsed
         {
@@ -390,7 +391,7 @@ namespace IxleTo
             }
         }
 
-        private bool m_CurentSessionSupportsReconnect;
+        private bool m_CurentSessionSupportsReconnect = true;
         private bool m_LoggedIn;
 
         private bool ReconnectCanBeUsed
@@ -695,6 +696,9 @@ namespace IxleTo
             // emptiness check matters only before the settings are loaded.
             if (RemoteApplicationMode && String.IsNullOrEmpty(m_PipeName) == false)
             {
+                // A second login (e.g. after auto-reconnect) would otherwise leave the first host
+                // listening, unreachable for the disconnect that stops only the newest one.
+                m_serviceHost?.Shutdown(false);
                 m_serviceHost = new NamedPipeHost(m_PipeName, this);
                 bool isConnected = m_serviceHost.ConnectToPipe();
                 if (isConnected)
