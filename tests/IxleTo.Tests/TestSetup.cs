@@ -1,0 +1,25 @@
+using System;
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    sealed class ModuleInitializerAttribute : Attribute
+    {
+    }
+}
+
+namespace IxleTo.Tests
+{
+    static class TestSetup
+    {
+        /// <summary>
+        /// Under Mono the OS version is the kernel's, which differs between machines; the controller
+        /// picks its control and resize method from it, so the tests pin a Windows 10 client.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void PinClientOsVersion()
+        {
+            RdpController.OsVersion = new Version(10, 0);
+        }
+    }
+}
