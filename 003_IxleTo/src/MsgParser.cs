@@ -29,9 +29,10 @@ namespace IxleTo
             read_pos += token_len_len;
             string token = null;
             
-            if (read_pos + token_len >= message.Length - 1)
+            // The last token ends exactly at message.Length; only a token running past the end is not read.
+            if (read_pos + token_len > message.Length)
             {
-                DebuggingEx.VerboseDebugMessage("Finished reading the message . Message length {0} read_pos {1} token length {2} ", message.Length, read_pos, token_len);
+                DebuggingEx.VerboseDebugMessage("Token runs past the end of the message. Message length {0} read_pos {1} token length {2} ", message.Length, read_pos, token_len);
                 
             }
             else

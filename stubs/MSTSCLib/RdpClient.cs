@@ -40,6 +40,8 @@ public class MsRdpClient7NotSafeForScripting : IMsRdpClient7, IMsRdpClientNonScr
     public readonly Dictionary<string, List<string>> SentOnVirtualChannel = new Dictionary<string, List<string>>();
     /// <summary>Calls of UpdateSessionDisplaySettings and Reconnect, by method name.</summary>
     public readonly List<(string Method, uint Width, uint Height)> SessionSizeCalls = new List<(string, uint, uint)>();
+    /// <summary>Every byte received on the connections, in order; lock it to read.</summary>
+    public readonly List<byte> Received = new List<byte>();
 
     #endregion
 
@@ -125,14 +127,17 @@ public class MsRdpClient7NotSafeForScripting : IMsRdpClient7, IMsRdpClientNonScr
             Connected = 1;
         }
         m_Owner.RaiseConnected();
-        // Incoming bytes are dropped: the stand-in speaks no RDP, it only notices the close.
+        // Incoming bytes are only kept in Received: the stand-in speaks no RDP, it notices the close.
         int reasonAtEnd = 2308;
         try
         {
             byte[] buffer = new byte[8192];
             NetworkStream stream = tcp.GetStream();
-            while (await stream.ReadAsync(buffer, 0, buffer.Length) > 0)
+            int n;
+            while ((n = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0)
             {
+                lock (Received)
+                    Received.AddRange(new ArraySegment<byte>(buffer, 0, n));
             }
         }
         catch (Exception)
@@ -165,6 +170,12 @@ public class MsRdpClient7NotSafeForScripting : IMsRdpClient7, IMsRdpClientNonScr
     internal TcpClient Connection
     {
         get { lock (m_Lock) return m_Tcp; }
+    }
+
+    /// <summary>Sends bytes on the connection held, where the real control would send RDP.</summary>
+    public void Send(byte[] data)
+    {
+        Connection.GetStream().Write(data, 0, data.Length);
     }
 
     /// <summary>Local disconnect: discReason 1.</summary>
