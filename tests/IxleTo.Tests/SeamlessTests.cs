@@ -203,6 +203,10 @@ namespace IxleTo.Tests
         public void ASecondInstanceHandsItsApplicationToTheLoggedInSession()
         {
             string blaze = SharedSession + Guid.NewGuid().ToString("N") + "\r\n";
+            // The host hands requests to the thread that logged in, as to the program's UI thread:
+            // here a WinForms context, which HandOver's DoEvents pumps.
+            var saved = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new System.Windows.Forms.WindowsFormsSynchronizationContext());
             var first = MakeController(blaze);
             try
             {
@@ -213,6 +217,7 @@ namespace IxleTo.Tests
             finally
             {
                 first.Dispose();
+                SynchronizationContext.SetSynchronizationContext(saved);
             }
         }
 
