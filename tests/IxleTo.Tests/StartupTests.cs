@@ -18,6 +18,8 @@ namespace IxleTo.Tests
     public class StartupTests
     {
         // Fields filled the way App.DoStartup declares these options.
+        string m_HostName;
+        int m_Width = 800;
         string m_ProxyPassword;
         int m_ProxyMode;
         int m_X = int.MinValue;
@@ -29,7 +31,9 @@ namespace IxleTo.Tests
         {
             var description = new CommandDescription
             {
-                Options = CommandLineParser.Options(CommandLineOption.Create(this, () => m_ProxyMode, "proxy mode", "proxy-mode"),
+                Options = CommandLineParser.Options(CommandLineOption.Create(this, () => m_HostName, "server:port", "v"),
+                    CommandLineOption.Create(this, () => m_Width, "RDP session width (for single monitor, non-fullscreen)"),
+                    CommandLineOption.Create(this, () => m_ProxyMode, "proxy mode", "proxy-mode"),
                     CommandLineOption.Create(this, () => m_ProxyPassword, "Proxy Password", "proxy-password"),
                     CommandLineOption.Create(this, () => m_X, "Window position if not in full screen mode"),
                     CommandLineOption.Create(this, () => m_MultiMon, "Use all the monitors"),
@@ -43,10 +47,13 @@ namespace IxleTo.Tests
         }
 
         [Fact]
-        public void CommandLineKeepsColonsInValuesAndTheUriAsTheFile()
+        public void CommandLineFillsTheFieldsAndKeepsColonsInValues()
         {
             var parser = Parser(new StringWriter());
-            Assert.True(parser.Execute(new[] { "/proxy-mode:2", "/proxy-password:a:b;c", "/X:-100", "/MultiMon:false", "-kerberos", "IxleTo:AbC/+=" }));
+            Assert.True(parser.Execute(new[] { "/v:srv01:3390", "-WIDTH:1024", "/UriRegistration:currentuser", "/proxy-mode:2", "/proxy-password:a:b;c", "/X:-100", "/MultiMon:false", "-kerberos", "IxleTo:AbC/+=" }));
+            Assert.Equal("srv01:3390", m_HostName);
+            Assert.Equal(1024, m_Width);
+            Assert.Equal(UrlSchemeRegistration.CurrentUser, m_UriRegistration);
             Assert.Equal(2, m_ProxyMode);
             Assert.Equal("a:b;c", m_ProxyPassword);
             Assert.Equal(-100, m_X);
@@ -56,6 +63,7 @@ namespace IxleTo.Tests
         }
 
         [Theory]
+        [InlineData("/bogus", "Unknown option /bogus")]
         [InlineData("a.blaze b.blaze", "Expected 0 to 1 arguments but got 2")]
         [InlineData("/X:abc", "Invalid value for option /X:abc")]
         [InlineData("/X", "Option /X needs a value")]
