@@ -134,7 +134,7 @@ namespace IxleTo.Tests
                 {
                     // ParseHandshakeMessage shows the refusal in a modal MessageBox; the connection goes on once it is closed.
                     Form box = null;
-                    WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "IxleTo")) != null,
+                    WaitFor(() => (box = System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "IxleTo")) != null,
                         "the refusal is shown");
                     box.Invoke((Action)box.Close);
 
