@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Net.Security;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
@@ -13,10 +15,16 @@ using Xunit;
 
 namespace IxleTo.Tests
 {
-    // App derives from WPF's Application, which Mono lacks, so App can't even be loaded here: these tests
-    // run the pieces App.DoStartup calls, with the inputs App gives them.
+    // App.DoStartup is WPF and can't run here: these tests run the steps it takes, App's own methods called by
+    // reflection on a bare App (the WPF stand-in lets it load) and the pieces it calls inline, with the inputs it gives them.
     public class StartupTests
     {
+        static object Call(App app, string method, params object[] args) =>
+            typeof(App).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app, args);
+
+        static void Set(App app, string field, object value) =>
+            typeof(App).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(app, value);
+
         // Fields filled the way App.DoStartup declares these options.
         string m_HostName;
         int m_Width = 800;
@@ -91,16 +99,6 @@ namespace IxleTo.Tests
             Assert.False(File.Exists(path));
         }
 
-        // App.CheckDigitalSignature's calls, with the inputs it gives them (it runs when the file has an x password).
-        static bool SignatureHolds(BlazeSettings s)
-        {
-            DateTime expiry = ConnectAccessSharedUtils.BlazeSignDateDecode(s.ExpirationTime);
-            var signatures = ConnectAccessSharedUtils.BlazeSign(s.DigitalSignatureVersion, "<blaze-share-code>", s.Username, s.FullAddress,
-                s.AlternateShell.EmptyAsNull() ?? s.XrdpAlternateShell.EmptyAsNull(), expiry);
-            bool match = !string.IsNullOrEmpty(s.DigitalSignature2) ? s.DigitalSignature2 == signatures.Item2 : s.DigitalSignature == signatures.Item1;
-            return match && DateTime.UtcNow <= expiry;
-        }
-
         [Theory]
         [InlineData("digital signature2:s:4f2a9c0d1e")]
         [InlineData("digital signature:s:T2ZmZXJlZA==")]
@@ -109,7 +107,7 @@ namespace IxleTo.Tests
             var settings = new BlazeSettings();
             settings.SetBlazeFileContent("full address:s:srv01\r\nusername:s:bob\r\nx password:s:0a1b\r\nexpiration time:s:4102444800\r\n"
                 + "digital signature version:s:2\r\n" + signatureLine + "\r\n");
-            Assert.False(SignatureHolds(settings));
+            Assert.False((bool)Call(new App(), "CheckDigitalSignature", settings));
         }
 
         [Theory]
@@ -117,11 +115,10 @@ namespace IxleTo.Tests
         [InlineData("946684800", 2000)]
         [InlineData("soon", 1)]
         [InlineData(null, 1)]
-        public void ExpirationDecodesToItsUtcTimeAndBadTextHasExpired(string text, int year)
+        public void ExpirationDecodesToItsUtcTimeAndBadTextToTheEarliestTime(string text, int year)
         {
-            DateTime expiry = ConnectAccessSharedUtils.BlazeSignDateDecode(text);
-            Assert.Equal(year == 1 ? DateTime.MinValue : new DateTime(year, 1, 1, 0, 0, 0, DateTimeKind.Utc), expiry);
-            Assert.Equal(year == 2100, DateTime.UtcNow <= expiry);
+            Assert.Equal(year == 1 ? DateTime.MinValue : new DateTime(year, 1, 1, 0, 0, 0, DateTimeKind.Utc),
+                ConnectAccessSharedUtils.BlazeSignDateDecode(text));
         }
 
         // Encrypts as SimpleEncryptor documents it, with a test key of our own.
@@ -151,23 +148,29 @@ namespace IxleTo.Tests
             Assert.Throws<CryptographicException>(() => new SimpleEncryptor("other-key", entropy).DecryptString(uri.Substring(7)));
         }
 
-        [Fact]
-        public void CertificateListsSavedAsUtf8AreReadBack()
+        [Theory]
+        [InlineData("LocalHost:8443", true)]
+        [InlineData("bad.example:443", false)]
+        public void CertificateErrorIsAcceptedOrRejectedByTheSavedLists(string host, bool accepted)
         {
-            string path = Path.Combine(Path.GetTempPath(), "IxleTo-" + Guid.NewGuid() + ".xml");
+            string dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            string folder = Path.Combine(Path.GetTempPath(), "IxleTo.StartupTests." + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
             try
             {
-                var document = new XDocument(new XElement("CertificateSettings", new XElement("Reject", "bad.example:443")));
-                document.Root.Add(new XElement("Accept", "localhost:8443"));
-                document.SaveUtf8(path);
-                Assert.Equal((byte)'<', File.ReadAllBytes(path)[0]);
-                XElement root = XDocument.Load(path).Root;
-                Assert.Contains(root.Descendants("Accept"), a => a.Value.EqualsInvariantIgnoreCase("LocalHost:8443"));
-                Assert.Contains(root.Descendants("Reject"), a => a.Value.EqualsInvariantIgnoreCase("bad.example:443"));
+                // App names the file "Lorsalia Software\\IxleToCertificateSettings.xml" in the data folder; XDocument.Load reads the
+                // backslash as a folder separator under Mono too.
+                string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lorsalia Software", "IxleToCertificateSettings.xml");
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                new XDocument(new XElement("CertificateSettings", new XElement("Reject", "bad.example:443"), new XElement("Accept", "localhost:8443"))).SaveUtf8(path);
+                var app = new App();
+                Set(app, "m_CertificateHost", host);
+                Assert.Equal(accepted, (bool)Call(app, "ValidateServerCertficate", null, null, null, SslPolicyErrors.RemoteCertificateNameMismatch));
             }
             finally
             {
-                File.Delete(path);
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+                Directory.Delete(folder, true);
             }
         }
 
@@ -219,32 +222,26 @@ namespace IxleTo.Tests
             string pid = Guid.NewGuid().ToString("N");
             settings.SetBlazeFileContent("full address:s:srv01\r\nwc client:i:1\r\nblaze password:s:pw\r\nAP host:s:ws1\r\nAP user:s:bob\r\nAP pid:s:" + pid
                 + "\r\nAP connection:s:a\u20ac\r\n");
-            // App.CreateAccessPadConnectionForWebConnect names the pipe after the AccessPad's host, user and pid.
+            // The pipe AccessPad serves: "Blaze" + host_user_pid.
             using (var server = new NamedPipeServerStream("Blazews1_bob_" + pid))
-            using (var client = new NamedPipeClientStream("Blaze" + settings.AccessPadHost + "_" + settings.AccessPadUser + "_" + settings.AccessPadPid))
             {
                 Task accept = server.WaitForConnectionAsync();
-                client.Connect(3000);
+                // DoStartup's two steps, with the builder it passes.
+                var app = new App();
+                using (var connection = (Stream)Call(app, "CreateAccessPadConnectionForWebConnect", settings))
+                {
+                    Set(app, "m_AccessPadConnection", connection);
+                    Call(app, "SendWebConnectMessage", settings, new Action<Stream>(stream =>
+                    {
+                        QDataStreamHelper.Write(stream, 'C');
+                        QDataStreamHelper.WriteUnicode(stream, settings.AccessPadConnection);
+                        QDataStreamHelper.WriteUnicode(stream, settings.AccessPadConnectionTarget);
+                    }));
+                }
                 Assert.True(accept.Wait(3000));
-                // App.SendWebConnectMessage: a length placeholder, the message, then the length written over the placeholder.
-                using (var message = new MemoryStream())
-                {
-                    QDataStreamHelper.Write(message, 0);
-                    QDataStreamHelper.Write(message, 'C');
-                    QDataStreamHelper.WriteUnicode(message, settings.AccessPadConnection);
-                    QDataStreamHelper.WriteUnicode(message, settings.AccessPadConnectionTarget);
-                    int length = (int)message.Length;
-                    message.Seek(0, SeekOrigin.Begin);
-                    QDataStreamHelper.Write(message, length - 4);
-                    client.Write(message.GetBuffer(), 0, length);
-                    client.Flush();
-                }
-                var received = new byte[18];
-                for (int read = 0; read < received.Length;)
-                {
-                    read += server.Read(received, read, received.Length - read);
-                }
-                Assert.Equal("00-00-00-0E-00-43-00-00-00-04-00-61-20-AC-FF-FF-FF-FF", BitConverter.ToString(received));
+                var received = new MemoryStream();
+                server.CopyTo(received);
+                Assert.Equal("00-00-00-0E-00-43-00-00-00-04-00-61-20-AC-FF-FF-FF-FF", BitConverter.ToString(received.ToArray()));
             }
         }
 

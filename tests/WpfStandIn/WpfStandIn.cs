@@ -4,9 +4,19 @@ namespace System.Windows
 {
     public class Window
     {
+        // Named by App.ValidateServerCertficate's prompt, which the tests don't reach.
+        public bool? ShowDialog() => null;
     }
 
     public class Application
+    {
+        // Named by App.ValidateServerCertficate's prompt, which the tests don't reach.
+        public static Application Current { get; }
+
+        public ShutdownMode ShutdownMode { get; set; }
+    }
+
+    public enum ShutdownMode
     {
     }
 }
