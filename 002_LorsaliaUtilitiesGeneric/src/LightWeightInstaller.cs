@@ -58,7 +58,7 @@ namespace Lorsalia.Utilities.Generic
 
         /// <summary>
         /// Removes the installation: binaries, installation folder, desktop shortcut, URL-protocol
-        /// keys and (when all those went) the Uninstall entry, reporting each step through AddMsg.
+        /// keys and the Uninstall entry, reporting each step through AddMsg.
         /// Unless quiet, first asks the user, in a message box owned by owner, to confirm; quiet
         /// is for callers that show the progress themselves, as the uninstaller's window does.
         /// Something already missing is reported and does not count as a failure. False when the
@@ -84,7 +84,7 @@ namespace Lorsalia.Utilities.Generic
             return result == MessageBoxResult.Yes;
         }
 
-        internal bool RemoveInstallation()
+        private bool RemoveInstallation()
         {
             Report($"Removing {m_ProductDisplayName} from {m_InstallationFolder}");
             bool ok = true;
@@ -95,16 +95,7 @@ namespace Lorsalia.Utilities.Generic
             ok &= DeleteFolder(m_InstallationFolder);
             ok &= DeleteFile(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), m_DesktopShortCutName + ".lnk"));
             ok &= DeleteKey(ClassesKey + m_UriScheme);
-            // The Uninstall entry goes last, and only when all else is gone, so that a failed
-            // uninstall can be run again from the Control Panel.
-            if (ok)
-            {
-                ok = DeleteKey(UninstallKey + m_ProductGuid);
-            }
-            else
-            {
-                Report(@"Keeping HKEY_CURRENT_USER\" + UninstallKey + m_ProductGuid + " to retry the uninstall");
-            }
+            ok &= DeleteKey(UninstallKey + m_ProductGuid);
             Report(ok ? "Uninstall complete" : "Uninstall incomplete");
             return ok;
         }
