@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using Lorsalia.Utilities.Generic;
 using Microsoft.Win32;
 using Xunit;
@@ -13,6 +14,9 @@ namespace IxleTo.Tests
     {
         const string UninstallEntry = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\{B1B44423-AA28-4C85-B62F-73E506E6689E}";
         const string SchemeKey = @"Software\Classes\estp";
+        // The runtime Uninstaller.CreateInstaller checks for; present, so that nothing is downloaded.
+        const string RuntimeKey = @"SOFTWARE\WOW6432Node\Microsoft\VisualStudio\14.0\VC\Runtimes\x64";
+        readonly bool m_RuntimeKeyCreated = Registry.LocalMachine.OpenSubKey(RuntimeKey) == null;
         readonly string m_Root = Path.Combine(Path.GetTempPath(), "InstallerTests-" + Guid.NewGuid().ToString("N"));
         readonly string m_DataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         readonly string m_DesktopDir = Environment.GetEnvironmentVariable("XDG_DESKTOP_DIR");
@@ -24,6 +28,7 @@ namespace IxleTo.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(m_Root, "data"));
             Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.Combine(m_Root, "Desktop"));
             m_Shortcut = Path.Combine(m_Root, "Desktop", "AccessPad Lite.lnk");
+            Registry.LocalMachine.CreateSubKey(RuntimeKey).Dispose();
         }
 
         public void Dispose()
@@ -32,16 +37,23 @@ namespace IxleTo.Tests
             Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", m_DesktopDir);
             Registry.CurrentUser.DeleteSubKeyTree(UninstallEntry, false);
             Registry.CurrentUser.DeleteSubKeyTree(SchemeKey, false);
+            if (m_RuntimeKeyCreated)
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(RuntimeKey, false);
+            }
             Directory.Delete(m_Root, true);
         }
 
-        // The installer as Uninstaller.CreateInstaller makes it (which Mono can't load: it names WPF's MessageBox),
-        // laid out as an installation leaves it: binaries and unpacked program, shortcut, Uninstall entry, scheme.
-        LightWeightInstaller LayOutInstallation(params string[] binaries)
+        // The uninstaller's own installer (Uninstaller is internal to the uninstaller program).
+        static LightWeightInstaller CreateInstaller()
         {
-            var installer = new LightWeightInstaller("{B1B44423-AA28-4C85-B62F-73E506E6689E}", "Lorsalia AccessPad Lite",
-                Path.Combine("Lorsalia Software", "Lorsalia AccessPad Lite"), "AccessPad.exe", "GaldeRo.exe", "Lorsalia Software",
-                binaries, "AccessPad Lite", "estp", "Lorsalia AccessPad Lite", "\"-accesspad\" \"%1\"");
+            return (LightWeightInstaller)typeof(AccessPadLiteUninstaller.App).Assembly.GetType("AccessPadLiteInstaller.Uninstaller")
+                .GetMethod("CreateInstaller", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+        }
+
+        // Laid out as an installation leaves it: binaries and unpacked program, shortcut, Uninstall entry, scheme.
+        LightWeightInstaller LayOutInstallation(LightWeightInstaller installer)
+        {
             installer.AddMsg += m_Messages.Add;
             Directory.CreateDirectory(installer.m_InstallationFolder);
             foreach (string name in new[] { "AccessPad64.zip", "GaldeRo.exe", "AccessPad.exe" })
@@ -79,7 +91,7 @@ namespace IxleTo.Tests
         [Fact]
         public void UninstallRemovesTheWholeInstallation()
         {
-            LightWeightInstaller installer = LayOutInstallation("AccessPad64.zip", "GaldeRo.exe");
+            LightWeightInstaller installer = LayOutInstallation(CreateInstaller());
             Assert.True(Uninstall(installer));
             AssertRemoved(installer);
         }
@@ -87,7 +99,7 @@ namespace IxleTo.Tests
         [Fact]
         public void WhatIsAlreadyMissingIsReportedAndIsNoFailure()
         {
-            LightWeightInstaller installer = LayOutInstallation("AccessPad64.zip", "GaldeRo.exe");
+            LightWeightInstaller installer = LayOutInstallation(CreateInstaller());
             File.Delete(m_Shortcut);
             Registry.CurrentUser.DeleteSubKeyTree(SchemeKey);
             Assert.True(Uninstall(installer));
@@ -100,7 +112,10 @@ namespace IxleTo.Tests
         {
             // Tests may run as root, whom read-only folders don't stop; nobody can unlink a procfs file, and
             // Path.Combine keeps an absolute binary path as it is.
-            LightWeightInstaller installer = LayOutInstallation("AccessPad64.zip", "/proc/version", "GaldeRo.exe");
+            LightWeightInstaller installer = LayOutInstallation(new LightWeightInstaller("{B1B44423-AA28-4C85-B62F-73E506E6689E}",
+                "Lorsalia AccessPad Lite", Path.Combine("Lorsalia Software", "Lorsalia AccessPad Lite"), "AccessPad.exe", "GaldeRo.exe",
+                "Lorsalia Software", new[] { "AccessPad64.zip", "/proc/version", "GaldeRo.exe" }, "AccessPad Lite", "estp",
+                "Lorsalia AccessPad Lite", "\"-accesspad\" \"%1\""));
             Assert.False(Uninstall(installer));
             Assert.Contains(m_Messages, m => m.StartsWith("Cannot delete /proc/version"));
             AssertRemoved(installer);

@@ -1,5 +1,5 @@
 // Test helper: stand-in for the WPF types that Mono has to load before the tests can call IxleTo's code whose
-// signatures name them (RdpController.Init(MainWindow), App's start-up steps).
+// signatures name them (RdpController.Init(MainWindow), App's start-up steps, Uninstaller.CreateInstaller).
 namespace System.Windows
 {
     public class Window
@@ -18,5 +18,26 @@ namespace System.Windows
 
     public enum ShutdownMode
     {
+    }
+
+    // Named by Uninstaller.CreateInstaller's 32-bit branch, which the tests don't reach.
+    public static class MessageBox
+    {
+        public static MessageBoxResult Show(string text, string caption, MessageBoxButton button, MessageBoxImage icon) => MessageBoxResult.None;
+    }
+
+    public enum MessageBoxResult
+    {
+        None
+    }
+
+    public enum MessageBoxButton
+    {
+        OK
+    }
+
+    public enum MessageBoxImage
+    {
+        Hand
     }
 }
