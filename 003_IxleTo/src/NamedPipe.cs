@@ -89,11 +89,19 @@ namespace IxleTo
         {
             try
             {
-                // One client at a time; the next one waits until this one is done.
+                // One client at a time; the next one waits until this one is done. A client that
+                // goes away mid-request ends only its own request.
                 while (true)
                 {
                     m_Server.WaitForConnection();
-                    HandleRequest(m_Server);
+                    try
+                    {
+                        HandleRequest(m_Server);
+                    }
+                    catch (IOException ex)
+                    {
+                        Debugging.DebugMessage("Named pipe request failed: " + ex.Message);
+                    }
                     m_Server.Disconnect();
                 }
             }

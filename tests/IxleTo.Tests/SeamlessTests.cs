@@ -179,9 +179,9 @@ namespace IxleTo.Tests
         {
             var controller = MakeController("sso kerberos spn:s:HTTP/web\r\nsso kerberos t1:s:k1\r\nsso kerberos t2:s:k2\r\n" +
                 "sso oauth t1:s:o1\r\nsso oauth username claim:s:upn\r\nsso saml t1:s:s1\r\nsso saml t2:s:s2\r\n");
-            Assert.Equal(0x00200000, controller.Client7.GetVirtualChannelOptions("ERICOMS"));
-            Control(controller).RaiseChannelReceivedData("ERICOMS", Pack("s;kerberos\ns;oauth\ns;saml\n"));
-            Assert.Equal(new[] { "s;kerberos;HTTP/web;k1;k2\n", "s;oauth;o1;;upn\n", "s;saml;s1;s2;\n" }, Sent(controller, "ERICOMS"));
+            Assert.Equal(0x00200000, controller.Client7.GetVirtualChannelOptions("IXLTSSO"));
+            Control(controller).RaiseChannelReceivedData("IXLTSSO", Pack("s;kerberos\ns;oauth\ns;saml\n"));
+            Assert.Equal(new[] { "s;kerberos;HTTP/web;k1;k2\n", "s;oauth;o1;;upn\n", "s;saml;s1;s2;\n" }, Sent(controller, "IXLTSSO"));
         }
 
         /// <summary>What IxleToVM.LaunchSeamlessInOtherSession sends; this thread pumps, as the UI thread would.</summary>
@@ -199,26 +199,50 @@ namespace IxleTo.Tests
 
         private const string SharedSession = "remoteapplicationmode:i:1\r\n" + Shell + "username:s:";
 
-        [Fact]
-        public void ASecondInstanceHandsItsApplicationToTheLoggedInSession()
+        /// <summary>
+        /// A logged-in session whose host hands requests to the thread that logged in, as to the
+        /// program's UI thread: here a WinForms context, which HandOver's DoEvents pumps.
+        /// </summary>
+        private static void InLoggedInSession(string blaze, Action<RdpController> body)
         {
-            string blaze = SharedSession + Guid.NewGuid().ToString("N") + "\r\n";
-            // The host hands requests to the thread that logged in, as to the program's UI thread:
-            // here a WinForms context, which HandOver's DoEvents pumps.
             var saved = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(new System.Windows.Forms.WindowsFormsSynchronizationContext());
             var first = MakeController(blaze);
             try
             {
                 Control(first).RaiseLoginComplete();
-                Assert.True(HandOver(MakeController(blaze).m_PipeName));
-                Assert.Equal(new[] { "x;C:\\Apps\\viewer.exe;/r;C:\\Work;1;Viewer;\n" }, Sent(first, "ERICOMC"));
+                body(first);
             }
             finally
             {
                 first.Dispose();
                 SynchronizationContext.SetSynchronizationContext(saved);
             }
+        }
+
+        [Fact]
+        public void ASecondInstanceHandsItsApplicationToTheLoggedInSession()
+        {
+            string blaze = SharedSession + Guid.NewGuid().ToString("N") + "\r\n";
+            InLoggedInSession(blaze, first =>
+            {
+                Assert.True(HandOver(MakeController(blaze).m_PipeName));
+                Assert.Equal(new[] { "x;C:\\Apps\\viewer.exe;/r;C:\\Work;1;Viewer;\n" }, Sent(first, "ERICOMC"));
+            });
+        }
+
+        [Fact]
+        public void AClientThatGoesAwayMidRequestLeavesTheHandOverListening()
+        {
+            InLoggedInSession(SharedSession + Guid.NewGuid().ToString("N") + "\r\n", first =>
+            {
+                using (var dropped = new System.IO.Pipes.NamedPipeClientStream(".", first.m_PipeName, System.IO.Pipes.PipeDirection.InOut))
+                {
+                    dropped.Connect(1000);
+                    dropped.WriteByte(5); // a string length with no string after it
+                }
+                Assert.True(HandOver(first.m_PipeName));
+            });
         }
 
         [Fact]
