@@ -8,15 +8,7 @@ namespace Lorsalia.RdpWebConnector.OtherAdmin
         /// <summary>
         /// The log file of this Windows session: %TEMP%\RdpWc\RdpWc_&lt;session id&gt;.log.
         /// </summary>
-        public static string SessionLogFileFullName
-        {
-            get
-            {
-                using (Process process = Process.GetCurrentProcess())
-                {
-                    return Path.Combine(Path.GetTempPath(), "RdpWc", "RdpWc_" + process.SessionId + ".log");
-                }
-            }
-        }
+        public static readonly string SessionLogFileFullName =
+            Path.Combine(Path.GetTempPath(), "RdpWc", "RdpWc_" + Process.GetCurrentProcess().SessionId + ".log");
     }
 }

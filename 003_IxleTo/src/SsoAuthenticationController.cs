@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using Lorsalia.Utilities.Generic;
 
 namespace IxleTo;
@@ -25,7 +24,7 @@ internal class SsoAuthenticationController
 
     public RdpController RdpClient { get; set; }
 
-    private const string ChannelS = "ERICOMS";
+    private const string ChannelS = "IXLTSSO";
 
     public string ChannelList => ChannelS;
 
@@ -72,20 +71,8 @@ internal class SsoAuthenticationController
 
     private void Send(List<string> args)
     {
-        string message = ListUtilities.ConcatenateToString(args.Select(arg => StringUtilities.QuoteForTsagent(arg)), ";");
-        int messageLength = Encoding.UTF8.GetByteCount(message);
-        // Padded to an even byte count, as in TsAgentController.Send.
-        message += messageLength % 2 == 0 ? ";\n" : "\n";
-        messageLength = Encoding.UTF8.GetByteCount(message);
-
-        int flags = 3; // First | Last: the message is one block
-        byte[] bMessage = new byte[messageLength + 8];
-        BitConverter.GetBytes(messageLength).CopyTo(bMessage, 0);
-        BitConverter.GetBytes(flags).CopyTo(bMessage, 4);
-        Encoding.UTF8.GetBytes(message).CopyTo(bMessage, 8);
-
         // The values are credentials, so only the mechanism is logged.
         DebuggingEx.VerboseDebugMessage("send SSO answer " + args[1]);
-        RdpClient.Client7.SendOnVirtualChannel(ChannelS, Encoding.Unicode.GetString(bMessage));
+        RdpClient.Client7.SendOnVirtualChannel(ChannelS, TsAgentController.Frame(args, out _));
     }
 }

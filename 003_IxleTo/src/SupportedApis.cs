@@ -10,7 +10,6 @@ namespace IxleTo
     /// </summary>
     internal class SupportedApis
     {
-        private static readonly Version Windows7 = new Version(6, 1);
         private static readonly Version Windows8 = new Version(6, 2);
         private static readonly Version Windows81 = new Version(6, 3);
 
@@ -21,7 +20,7 @@ namespace IxleTo
             m_OsVersion = osVersion;
         }
 
-        public bool SupportsClient7 => m_OsVersion >= Windows7;
+        public bool SupportsClient7 => m_OsVersion >= RdpController.Windows7;
         public bool SupportsClient8 => m_OsVersion >= Windows8;
         public bool SupportsClient9 => m_OsVersion >= Windows81;
 

@@ -101,7 +101,19 @@ internal class TsAgentController
     /// </summary>
     private void Send(List<string> args)
     {
-        string message =
+        string message;
+        string frame = Frame(args, out message);
+        DebuggingEx.VerboseDebugMessage("send to tsagent " + message);
+        RdpClient.Client7.SendOnVirtualChannel(ChannelC, frame);
+    }
+
+    /// <summary>
+    /// The framing of Send, shared with SsoAuthenticationController's channel; message is the
+    /// padded body.
+    /// </summary>
+    internal static string Frame(List<string> args, out string message)
+    {
+        message =
             ListUtilities.ConcatenateToString(args.Select(arg => StringUtilities.QuoteForTsagent(arg)), ";");
 
         int messageLength = Encoding.UTF8.GetByteCount(message);
@@ -127,10 +139,9 @@ internal class TsAgentController
         BitConverter.GetBytes(flags).CopyTo(bMessage, 4);
         Encoding.UTF8.GetBytes(message).CopyTo(bMessage, 8);
 
-        DebuggingEx.VerboseDebugMessage("send to tsagent " + message);
         // SendOnVirtualChannel takes a string, so the raw bytes are carried as UTF-16 code units,
         // two bytes per char, which is why the length must be even.
-        RdpClient.Client7.SendOnVirtualChannel(ChannelC, Encoding.Unicode.GetString(bMessage));
+        return Encoding.Unicode.GetString(bMessage);
     }
 
     #endregion

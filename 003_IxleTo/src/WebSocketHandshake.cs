@@ -22,13 +22,13 @@ namespace IxleTo
             }
             ProtocolVersion = HttpVersion.Version11;
             FirstLine = HTTP.Method.Get + " " + resource + " HTTP/" + ProtocolVersion.ToString(2);
-            this["Host"] = host;
-            this["Upgrade"] = "websocket";
-            this["Connection"] = "Upgrade";
-            this["Sec-WebSocket-Key"] = Convert.ToBase64String(key);
-            this["Sec-WebSocket-Version"] = WebSocket.GatewayDefaultWebSocketVersion;
-            this["Sec-WebSocket-Protocol"] = protocol;
-            this["Origin"] = (secured ? "https://" : "http://") + localHostName;
+            this[WebSocket.Constants.Host] = host;
+            this[WebSocket.Constants.Upgrade] = "websocket";
+            this[WebSocket.Constants.Connection] = "Upgrade";
+            this[WebSocket.Constants.SecWebSocketKey] = Convert.ToBase64String(key);
+            this[WebSocket.Constants.SecWebSocketVersion] = WebSocket.GatewayDefaultWebSocketVersion;
+            this[WebSocket.Constants.SecWebSocketProtocol] = protocol;
+            this[WebSocket.Constants.Origin] = (secured ? "https://" : "http://") + localHostName;
         }
 
         /// <summary>
@@ -59,7 +59,7 @@ namespace IxleTo
 
         public WebSocketHandshakeRespond(WebSocketHandshakeRequest request, bool secured)
         {
-            m_ExpectedAccept = WebSocket.Hybi_6_AndAbove_GetResponseSecurityKey(request["Sec-WebSocket-Key"]);
+            m_ExpectedAccept = WebSocket.Hybi_6_AndAbove_GetResponseSecurityKey(request[WebSocket.Constants.SecWebSocketKey]);
         }
 
         /// <summary>
@@ -81,25 +81,25 @@ namespace IxleTo
                 return HTTP.ParseStatus.Failed;
             }
             ProtocolVersion = new Version(statusLine[0].Substring("HTTP/".Length));
-            if (!string.Equals(this["Upgrade"], "websocket", HTTP.HeaderFieldValueComparison))
+            if (!string.Equals(this[WebSocket.Constants.Upgrade], "websocket", HTTP.HeaderFieldValueComparison))
             {
-                error = "Missing or wrong Upgrade header: " + this["Upgrade"];
+                error = "Missing or wrong Upgrade header: " + this[WebSocket.Constants.Upgrade];
                 return HTTP.ParseStatus.Failed;
             }
-            if (!(this["Connection"] ?? "").Split(',').Any(token => token.Trim().Equals("Upgrade", HTTP.HeaderFieldValueComparison)))
+            if (!(this[WebSocket.Constants.Connection] ?? "").Split(',').Any(token => token.Trim().Equals("Upgrade", HTTP.HeaderFieldValueComparison)))
             {
-                error = "Missing or wrong Connection header: " + this["Connection"];
+                error = "Missing or wrong Connection header: " + this[WebSocket.Constants.Connection];
                 return HTTP.ParseStatus.Failed;
             }
             // The accept value is base64 and compares case-sensitively.
-            if (this["Sec-WebSocket-Accept"] != m_ExpectedAccept)
+            if (this[WebSocket.Constants.SecWebSocketAccept] != m_ExpectedAccept)
             {
-                error = "Wrong Sec-WebSocket-Accept: " + this["Sec-WebSocket-Accept"];
+                error = "Wrong Sec-WebSocket-Accept: " + this[WebSocket.Constants.SecWebSocketAccept];
                 return HTTP.ParseStatus.Failed;
             }
-            if (this["Sec-WebSocket-Protocol"] != null && this["Sec-WebSocket-Protocol"] != request["Sec-WebSocket-Protocol"])
+            if (this[WebSocket.Constants.SecWebSocketProtocol] != null && this[WebSocket.Constants.SecWebSocketProtocol] != request[WebSocket.Constants.SecWebSocketProtocol])
             {
-                error = "Unexpected Sec-WebSocket-Protocol: " + this["Sec-WebSocket-Protocol"];
+                error = "Unexpected Sec-WebSocket-Protocol: " + this[WebSocket.Constants.SecWebSocketProtocol];
                 return HTTP.ParseStatus.Failed;
             }
             return HTTP.ParseStatus.Succeeded;
