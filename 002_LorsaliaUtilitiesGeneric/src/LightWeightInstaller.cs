@@ -102,34 +102,24 @@ namespace Lorsalia.Utilities.Generic
 
         private bool DeleteFile(string path)
         {
-            if (!File.Exists(path))
-            {
-                Report($"Not found: {path}");
-                return true;
-            }
-            try
-            {
-                File.Delete(path);
-                Report($"Deleted {path}");
-                return true;
-            }
-            catch (Exception ex)
-            {
-                Report($"Cannot delete {path}: {ex.Message}");
-                return false;
-            }
+            return Delete(path, File.Exists, File.Delete);
         }
 
         private bool DeleteFolder(string path)
         {
-            if (!Directory.Exists(path))
+            return Delete(path, Directory.Exists, folder => Directory.Delete(folder, true));
+        }
+
+        private bool Delete(string path, Func<string, bool> exists, Action<string> delete)
+        {
+            if (!exists(path))
             {
                 Report($"Not found: {path}");
                 return true;
             }
             try
             {
-                Directory.Delete(path, true);
+                delete(path);
                 Report($"Deleted {path}");
                 return true;
             }
