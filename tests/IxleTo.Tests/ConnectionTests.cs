@@ -10,6 +10,7 @@ using AxMSTSCLib;
 using Lorsalia.Utilities.Generic;
 using MSTSCLib;
 using Xunit;
+using static IxleTo.Tests.TestSetup;
 
 namespace IxleTo.Tests
 {
@@ -28,18 +29,6 @@ namespace IxleTo.Tests
         private static MsRdpClient9NotSafeForScripting Client(RdpController controller)
         {
             return (MsRdpClient9NotSafeForScripting)((AxMsRdpClient9NotSafeForScripting)controller.RdpAxControl).GetOcx();
-        }
-
-        private static TcpListener StartHost()
-        {
-            var host = new TcpListener(IPAddress.Loopback, 0);
-            host.Start();
-            return host;
-        }
-
-        private static int PortOf(TcpListener listener)
-        {
-            return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
         private static TcpClient Accept(TcpListener host)

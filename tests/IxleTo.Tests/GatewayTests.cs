@@ -12,6 +12,7 @@ using System.Windows.Forms;
 using EsgGateway;
 using MSTSCLib;
 using Xunit;
+using static IxleTo.Tests.TestSetup;
 
 namespace IxleTo.Tests
 {
@@ -29,18 +30,6 @@ namespace IxleTo.Tests
             var gateway = new EsgGatewayServer(0, new X509Certificate2(PfxPath, ""));
             gateway.Start();
             return gateway;
-        }
-
-        private static TcpListener StartHost()
-        {
-            var host = new TcpListener(IPAddress.Loopback, 0);
-            host.Start();
-            return host;
-        }
-
-        private static int PortOf(TcpListener listener)
-        {
-            return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
         /// <summary>

@@ -1,4 +1,6 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
 
 namespace System.Runtime.CompilerServices
 {
@@ -20,6 +22,19 @@ namespace IxleTo.Tests
         internal static void PinClientOsVersion()
         {
             RdpController.OsVersion = new Version(10, 0);
+        }
+
+        /// <summary>A loopback listener on a free port, standing in for the remote host.</summary>
+        internal static TcpListener StartHost()
+        {
+            var host = new TcpListener(IPAddress.Loopback, 0);
+            host.Start();
+            return host;
+        }
+
+        internal static int PortOf(TcpListener listener)
+        {
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
     }
 }
