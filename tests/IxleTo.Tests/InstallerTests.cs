@@ -1,8 +1,9 @@
+extern alias Uninstaller;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using Lorsalia.Utilities.Generic;
+using Uninstaller::Lorsalia.Utilities.Generic;
 using Microsoft.Win32;
 using Xunit;
 
@@ -44,10 +45,11 @@ namespace IxleTo.Tests
             Directory.Delete(m_Root, true);
         }
 
-        // The uninstaller's own installer (Uninstaller is internal to the uninstaller program).
+        // The uninstaller's own installer (Uninstaller is internal to the uninstaller program, which compiles
+        // LightWeightInstaller in; hence the alias on its reference).
         static LightWeightInstaller CreateInstaller()
         {
-            return (LightWeightInstaller)typeof(AccessPadLiteUninstaller.App).Assembly.GetType("AccessPadLiteInstaller.Uninstaller")
+            return (LightWeightInstaller)typeof(Uninstaller::AccessPadLiteUninstaller.App).Assembly.GetType("AccessPadLiteInstaller.Uninstaller")
                 .GetMethod("CreateInstaller", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
         }
 
