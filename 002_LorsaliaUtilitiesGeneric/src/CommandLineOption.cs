@@ -6,36 +6,32 @@ using System.Reflection;
 namespace Lorsalia.Utilities.Generic
 {
     /// <summary>
-    /// One option of a command line, tied to a field (or property) of its owner: the parser writes
-    /// the parsed value into that member. Supported types are string, bool, int and enums.
+    /// One option of a command line, tied to a field of its owner: the parser writes the parsed
+    /// value into that field. Supported types are string, bool, int and enums.
     /// </summary>
     public class CommandLineOption
     {
         private readonly object m_Owner;
 
-        private readonly MemberInfo m_Member;
+        private readonly FieldInfo m_Field;
 
-        private CommandLineOption(object owner, MemberInfo member, Type type, string description, string name, CommandOptionFlag flags)
+        private CommandLineOption(object owner, FieldInfo field, Type type, string description, string name, CommandOptionFlag flags)
         {
             m_Owner = owner;
-            m_Member = member;
+            m_Field = field;
             ValueType = type;
             Description = description;
             Flags = flags;
-            Name = name ?? (member.Name.StartsWith("m_") ? member.Name.Substring(2) : member.Name);
+            Name = name ?? (field.Name.StartsWith("m_") ? field.Name.Substring(2) : field.Name);
         }
 
         /// <summary>
-        /// The option for the member that field names, e.g. Create(this, () => m_Width, "width");
+        /// The option for the field that field names, e.g. Create(this, () => m_Width, "width");
         /// its name is the given one or the member's name without "m_".
         /// </summary>
         public static CommandLineOption Create<T>(object owner, Expression<Func<T>> field, string description, string name = null, CommandOptionFlag flags = CommandOptionFlag.None)
         {
-            if (!(field.Body is MemberExpression member) || !(member.Member is FieldInfo || member.Member is PropertyInfo))
-            {
-                throw new ArgumentException("The expression must name a field or property", nameof(field));
-            }
-            return new CommandLineOption(owner, member.Member, typeof(T), description, name, flags);
+            return new CommandLineOption(owner, (FieldInfo)((MemberExpression)field.Body).Member, typeof(T), description, name, flags);
         }
 
         public string Name { get; }
@@ -50,7 +46,7 @@ namespace Lorsalia.Utilities.Generic
 
         /// <summary>
         /// Parses the text written after the option's name (null when there was none) and stores
-        /// the value in the owner's member. False when the text does not fit the member's type.
+        /// the value in the owner's field. False when the text does not fit the field's type.
         /// </summary>
         internal bool SetValue(string text)
         {
@@ -105,14 +101,7 @@ namespace Lorsalia.Utilities.Generic
             {
                 throw new NotSupportedException($"Option /{Name}: type {ValueType.Name} is not supported");
             }
-            if (m_Member is FieldInfo fieldInfo)
-            {
-                fieldInfo.SetValue(m_Owner, value);
-            }
-            else
-            {
-                ((PropertyInfo)m_Member).SetValue(m_Owner, value);
-            }
+            m_Field.SetValue(m_Owner, value);
             return true;
         }
 

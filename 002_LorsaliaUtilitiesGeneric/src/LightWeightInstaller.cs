@@ -58,33 +58,12 @@ namespace Lorsalia.Utilities.Generic
 
         /// <summary>
         /// Removes the installation: binaries, installation folder, desktop shortcut, URL-protocol
-        /// keys and the Uninstall entry, reporting each step through AddMsg.
-        /// Unless quiet, first asks the user, in a message box owned by owner, to confirm; quiet
-        /// is for callers that show the progress themselves, as the uninstaller's window does.
-        /// Something already missing is reported and does not count as a failure. False when the
-        /// user declined or a step failed.
+        /// keys and the Uninstall entry, reporting each step through AddMsg, which the caller shows
+        /// as it likes (the uninstaller's window passes itself and quiet).
+        /// Something already missing is reported and does not count as a failure. False when a
+        /// step failed.
         /// </summary>
         public bool Uninstall(Window owner, bool quiet)
-        {
-            if (!quiet && !ConfirmUninstall(owner))
-            {
-                Report("Uninstall cancelled");
-                return false;
-            }
-            return RemoveInstallation();
-        }
-
-        private bool ConfirmUninstall(Window owner)
-        {
-            string question = $"Remove {m_ProductDisplayName}?";
-            Func<MessageBoxResult> ask = () => owner == null
-                ? MessageBox.Show(question, m_ProductDisplayName, MessageBoxButton.YesNo, MessageBoxImage.Question)
-                : MessageBox.Show(owner, question, m_ProductDisplayName, MessageBoxButton.YesNo, MessageBoxImage.Question);
-            MessageBoxResult result = owner == null ? ask() : owner.Dispatcher.Invoke(ask);
-            return result == MessageBoxResult.Yes;
-        }
-
-        private bool RemoveInstallation()
         {
             Report($"Removing {m_ProductDisplayName} from {m_InstallationFolder}");
             bool ok = true;

@@ -20,10 +20,6 @@ namespace Lorsalia.Utilities.Generic
             {
                 key.SetValue("", "URL:" + friendlyName);
                 key.SetValue("URL Protocol", "");
-                using (RegistryKey icon = key.CreateSubKey("DefaultIcon"))
-                {
-                    icon.SetValue("", "\"" + exePath + "\",0");
-                }
                 using (RegistryKey command = key.CreateSubKey(@"shell\open\command"))
                 {
                     command.SetValue("", "\"" + exePath + "\" " + commandArgs);

@@ -20,7 +20,7 @@ namespace Lorsalia.Utilities.Generic
 
         private const int Cycles = 32;
 
-        private static readonly uint[] s_Key = MakeKey();
+        private static readonly uint[] sm_Key = MakeKey();
 
         private static uint[] MakeKey()
         {
@@ -55,9 +55,9 @@ namespace Lorsalia.Utilities.Generic
                 {
                     unchecked
                     {
-                        v1 -= (((v0 << 4) ^ (v0 >> 5)) + v0) ^ (sum + s_Key[(sum >> 11) & 3]);
+                        v1 -= (((v0 << 4) ^ (v0 >> 5)) + v0) ^ (sum + sm_Key[(sum >> 11) & 3]);
                         sum -= Delta;
-                        v0 -= (((v1 << 4) ^ (v1 >> 5)) + v1) ^ (sum + s_Key[sum & 3]);
+                        v0 -= (((v1 << 4) ^ (v1 >> 5)) + v1) ^ (sum + sm_Key[sum & 3]);
                     }
                 }
                 BitConverter.GetBytes(v0).CopyTo(bytes, block);

@@ -22,10 +22,8 @@ namespace EsgGateway
     /// </summary>
     public class EsgGatewayServer
     {
-        const byte OP_CONTINUATION = 0x0, OP_TEXT = 0x1, OP_BINARY = 0x2, OP_CLOSE = 0x8, OP_PING = 0x9, OP_PONG = 0xA;
+        const byte OP_TEXT = 0x1, OP_BINARY = 0x2, OP_CLOSE = 0x8;
         const string WEBSOCKET_GUID = "258EAFA5-E914-47DA-95CA-C5AB0DC85B11";
-        const int MAX_HEADER_BYTES = 65536;
-        const int MAX_FRAME_BYTES = 16 * 1024 * 1024;
         const int TARGET_CONNECT_TIMEOUT_MS = 5000;
         const int CLOSE_WAIT_MS = 5000;
 
@@ -169,10 +167,10 @@ namespace EsgGateway
         static bool Upgrade(SslStream ssl, int id)
         {
             var head = new List<byte>();
-            while (!EndsWith(head, "\r\n\r\n") && !EndsWith(head, "\n\n"))
+            while (!EndsWith(head, "\r\n\r\n"))
             {
                 int b = ssl.ReadByte();
-                if (b < 0 || head.Count > MAX_HEADER_BYTES)
+                if (b < 0)
                 {
                     Log(id, "no complete upgrade request, closing");
                     return false;
@@ -191,28 +189,15 @@ namespace EsgGateway
             headers.TryGetValue("Sec-WebSocket-Protocol", out string protocol);
             Log(id, $"upgrade request '{lines[0]}', Host '{host}', protocol '{protocol}'");
 
-            string response;
-            if (!lines[0].StartsWith("GET ") || !headers.TryGetValue("Sec-WebSocket-Key", out string key))
-            {
-                response = "HTTP/1.1 400 Bad Request\r\nConnection: close\r\n\r\n";
-            }
-            else
-            {
-                string accept;
-                using (var sha1 = SHA1.Create())
-                    accept = Convert.ToBase64String(sha1.ComputeHash(Encoding.ASCII.GetBytes(key + WEBSOCKET_GUID)));
-                response = "HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n" +
-                           "Sec-WebSocket-Accept: " + accept + "\r\n" +
-                           (protocol == null ? "" : "Sec-WebSocket-Protocol: " + protocol.Split(',')[0].Trim() + "\r\n") +
-                           "\r\n";
-            }
+            string accept;
+            using (var sha1 = SHA1.Create())
+                accept = Convert.ToBase64String(sha1.ComputeHash(Encoding.ASCII.GetBytes(headers["Sec-WebSocket-Key"] + WEBSOCKET_GUID)));
+            string response = "HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n" +
+                              "Sec-WebSocket-Accept: " + accept + "\r\n" +
+                              (protocol == null ? "" : "Sec-WebSocket-Protocol: " + protocol.Split(',')[0].Trim() + "\r\n") +
+                              "\r\n";
             byte[] bytes = Encoding.ASCII.GetBytes(response);
             ssl.Write(bytes, 0, bytes.Length);
-            if (response.StartsWith("HTTP/1.1 400"))
-            {
-                Log(id, "not a WebSocket upgrade, answered 400");
-                return false;
-            }
             return true;
         }
 
@@ -284,15 +269,8 @@ namespace EsgGateway
                 byte[] payload;
                 while ((payload = ReadFrame(ssl, out byte opcode)) != null && opcode != OP_CLOSE)
                 {
-                    if (opcode == OP_PING)
-                    {
-                        WriteFrame(ssl, OP_PONG, payload, payload.Length);
-                    }
-                    else if (opcode == OP_BINARY || opcode == OP_TEXT || opcode == OP_CONTINUATION)
-                    {
-                        ts.Write(payload, 0, payload.Length);
-                        up += payload.Length;
-                    }
+                    ts.Write(payload, 0, payload.Length);
+                    up += payload.Length;
                 }
             }
             catch (Exception)
@@ -326,8 +304,6 @@ namespace EsgGateway
                 for (int i = 0; i < extra; i++)
                     len = (len << 8) | h[i];
             }
-            if (len > MAX_FRAME_BYTES)
-                throw new InvalidDataException($"frame of {len} bytes is too large");
             var mask = new byte[4];
             if (masked && !ReadExact(s, mask, 4))
                 return null;
