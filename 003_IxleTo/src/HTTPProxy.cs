@@ -62,7 +62,7 @@ namespace IxleTo
                     {
                         // A failed proxy is only logged, and the loop moves on to the next entry.
                         DebuggingEx.VerboseDebugMessage("*** RDP Server is down " + exp.Message +
-                                                  " Proxy Server: {proxyIP} ProxyPort: {proxyPort} RdpServer: {targetServerIP} RdpPort {targetPort} ");
+                                                  $" Proxy Server: {proxyIP} ProxyPort: {proxyPort} RdpServer: {targetServerIP} RdpPort {targetPort} ");
                     }
                 }
                 else

@@ -142,7 +142,7 @@ namespace IxleTo
                     catch (Exception exp)
                     {
                         DebuggingEx.VerboseDebugMessage("*** Failed during initial phase: connecting to RDP Server via Proxy " + exp.Message + 
-                                              "Could not connect to RDP Server via Proxy. Proxy Server: {m_proxyAddressesWithPorts} RdpServer: {m_targetServerIP} RdpPort {m_targetServerPort} ");
+                                              $"Could not connect to RDP Server via Proxy. Proxy Server: {m_proxyAddressesWithPorts} RdpServer: {m_targetServerIP} RdpPort {m_targetServerPort} ");
                         // Rethrown so the outer catch logs it and the listener loop ends.
                         throw;
                     }
