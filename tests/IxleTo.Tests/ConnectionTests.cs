@@ -288,7 +288,10 @@ namespace IxleTo.Tests
                 controller.Init(null);
                 var control = (AxMsRdpClient9NotSafeForScripting)controller.RdpAxControl;
                 if (serverOs != null)
+                {
                     control.RaiseChannelReceivedData("ERICOMZ", "<Agent><OSVersion>" + serverOs + "</OSVersion></Agent>");
+                    Assert.Contains("<Version>1.0</Version>", Client(controller).SentOnVirtualChannel["ERICOMZ"].Single());
+                }
                 if (loggedIn)
                     control.RaiseLoginComplete();
 

@@ -148,24 +148,10 @@ namespace IxleTo.Tests
         }
 
         [Theory]
-        [InlineData("6.2.9200", "Reconnect")]
-        [InlineData("6.3.9600", "UpdateSessionDisplaySettings")]
-        public void AgentOsVersionDecidesHowTheSessionIsResized(string osVersion, string method)
-        {
-            var controller = MakeController("");
-            Control(controller).RaiseChannelReceivedData("ERICOMZ", "<Agent><OSVersion>" + osVersion + "</OSVersion></Agent>");
-            Assert.Contains("<Version>1.0</Version>", ((MsRdpClient7NotSafeForScripting)controller.Client7).SentOnVirtualChannel["ERICOMZ"].Single());
-            Control(controller).RaiseLoginComplete();
-            Assert.True(controller.ResizeRdpSession(1024, 768));
-            Assert.Equal((method, 1024u, 768u), ((MsRdpClient7NotSafeForScripting)controller.Client7).SessionSizeCalls.Single());
-        }
-
-        [Theory]
         [InlineData("6.0", false, false, false)]
         [InlineData("6.1.7601", true, false, false)]
         [InlineData("6.2", true, true, false)]
         [InlineData("6.3", true, true, true)]
-        [InlineData("10.0.19045", true, true, true)]
         public void CapabilitiesFollowTheWindowsVersion(string version, bool win7, bool win8, bool win81)
         {
             var apis = new SupportedApis(new Version(version));

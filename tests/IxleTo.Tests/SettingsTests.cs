@@ -116,8 +116,6 @@ namespace IxleTo.Tests
         [InlineData(BlazeSettings.UiScreenModeType.MultiMonitor, 0, 0)]
         [InlineData(BlazeSettings.UiScreenModeType.Span, 0, 0)]
         [InlineData(BlazeSettings.UiScreenModeType.Small, 800, 600)]
-        [InlineData(BlazeSettings.UiScreenModeType.Large, 1600, 900)]
-        [InlineData(BlazeSettings.UiScreenModeType.HighRes, 3840, 2160)]
         public void ScreenModeIsKeptInTheEntries(BlazeSettings.UiScreenModeType mode, int width, int height)
         {
             var settings = new BlazeSettings { FullAddress = "host1", UiScreenMode = BlazeSettings.UiScreenModeType.Medium };

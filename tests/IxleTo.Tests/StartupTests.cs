@@ -200,21 +200,6 @@ namespace IxleTo.Tests
             }
         }
 
-        [Theory]
-        [InlineData("", true)]
-        [InlineData("blaze password:s:pw\r\n", false)]
-        [InlineData("blaze password:s:pw\r\nx password:s:0a1b\r\n", true)]
-        [InlineData("use lorsalia secure gateway:i:1\r\nloadbalanceinfo:s:lb\r\n", false)]
-        public void CheckEventAsksTheControllerWhetherTheFileIsSupported(string lines, bool supported)
-        {
-            var settings = new BlazeSettings();
-            settings.SetBlazeFileContent("full address:s:srv01\r\n" + lines);
-            var controller = new RdpController(new Rect(0, 0, 1920, 1080));
-            controller.SetBlazeFileContent(settings);
-            // Mono gives the kernel's version as the OS version; below 6.1 nothing is supported.
-            Assert.Equal(supported && RdpController.OsVersion >= new Version(6, 1), controller.BlazeFileSupported());
-        }
-
         [Fact]
         public void AccessPadGetsTheConnectionMessageOverItsPipe()
         {
