@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 using AxMSTSCLib;
 using Lorsalia.Utilities.Generic;
 using MSTSCLib;
@@ -16,15 +15,6 @@ namespace IxleTo.Tests
 {
     public class ConnectionTests
     {
-        private static RdpController Controller(string blaze, double screenWidth = 1920)
-        {
-            var controller = new RdpController(new Rect(0, 0, screenWidth, 1080));
-            var settings = new BlazeSettings();
-            settings.SetBlazeFileContent(blaze);
-            controller.SetBlazeFileContent(settings);
-            return controller;
-        }
-
         /// <summary>The control's client object, reachable before Init too.</summary>
         private static MsRdpClient9NotSafeForScripting Client(RdpController controller)
         {
@@ -314,10 +304,7 @@ namespace IxleTo.Tests
         [Fact]
         public void BlazeFileSupportedRefusesAClientOlderThanWindows7()
         {
-            var controller = new RdpController(new Rect(0, 0, 1920, 1080));
-            var settings = new BlazeSettings();
-            settings.SetBlazeFileContent("full address:s:srv01\r\n");
-            controller.SetBlazeFileContent(settings);
+            var controller = Controller("full address:s:srv01\r\n");
             Version saved = RdpController.OsVersion;
             RdpController.OsVersion = new Version(6, 0);
             try

@@ -1,5 +1,5 @@
-using System.Windows;
 using Xunit;
+using static IxleTo.Tests.TestSetup;
 
 namespace IxleTo.Tests
 {
@@ -20,10 +20,7 @@ namespace IxleTo.Tests
         [Fact]
         public void InitPutsTheBlazeFileOnTheControl()
         {
-            var controller = new RdpController(new Rect(0, 0, 1920, 1080));
-            var settings = new BlazeSettings();
-            settings.SetBlazeFileContent("full address:s:127.0.0.1:3390\r\nusername:s:bob\r\ndesktopwidth:i:1022\r\ndesktopheight:i:767\r\n");
-            controller.SetBlazeFileContent(settings);
+            var controller = Controller("full address:s:127.0.0.1:3390\r\nusername:s:bob\r\ndesktopwidth:i:1022\r\ndesktopheight:i:767\r\n");
             controller.Init(null);
             controller.ConnectionSettings();
             Assert.Equal("bob", controller.Client7.UserName);

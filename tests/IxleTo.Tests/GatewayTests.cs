@@ -7,7 +7,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 using System.Windows.Forms;
 using EsgGateway;
 using MSTSCLib;
@@ -37,12 +36,9 @@ namespace IxleTo.Tests
         /// </summary>
         private static RdpController ConnectThroughGateway(EsgGatewayServer gateway, int hostPort)
         {
-            var controller = new RdpController(new Rect(0, 0, 1920, 1080));
-            var settings = new BlazeSettings();
-            settings.SetBlazeFileContent(string.Join("\r\n", "full address:s:127.0.0.1:" + hostPort, "username:s:alice",
+            var controller = Controller(string.Join("\r\n", "full address:s:127.0.0.1:" + hostPort, "username:s:alice",
                 "use lorsalia secure gateway:i:1", "secure gateway hostname:s:localhost:" + gateway.Port,
                 "use secure gateway creds:i:2", "gwusername:s:gw-user", "gwpassword:s:gw-pass", ""));
-            controller.SetBlazeFileContent(settings);
             controller.Init(null);
             controller.SetUpListener();
             controller.SetupDataConnection();

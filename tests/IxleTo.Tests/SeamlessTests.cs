@@ -1,14 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 using MSTSCLib;
 using Xunit;
+using static IxleTo.Tests.TestSetup;
 
 namespace IxleTo.Tests
 {
@@ -18,10 +16,7 @@ namespace IxleTo.Tests
 
         private static RdpController MakeController(string blaze, int port = 3390)
         {
-            var settings = new BlazeSettings();
-            settings.SetBlazeFileContent("full address:s:127.0.0.1:" + port + "\r\nRDP_WCConnectionName:s:Docs\r\n" + blaze);
-            var controller = new RdpController(new Rect(0, 0, 1920, 1080));
-            controller.SetBlazeFileContent(settings);
+            var controller = Controller("full address:s:127.0.0.1:" + port + "\r\nRDP_WCConnectionName:s:Docs\r\n" + blaze);
             controller.Init(null);
             controller.ConnectionSettings();
             return controller;
@@ -63,11 +58,10 @@ namespace IxleTo.Tests
         [Fact]
         public void ConnectStartsTheAgentWhoseHelloGetsHelloMetricsAndTheFirstApplication()
         {
-            var host = new TcpListener(IPAddress.Loopback, 0);
-            host.Start();
+            var host = StartHost();
             try
             {
-                var controller = MakeController("remoteapplicationmode:i:1\r\n" + Shell, ((IPEndPoint)host.LocalEndpoint).Port);
+                var controller = MakeController("remoteapplicationmode:i:1\r\n" + Shell, PortOf(host));
                 int launches = 0;
                 controller.OnSeamlessLaunchRequest += (s, e) => launches++;
                 controller.Connect();
@@ -95,11 +89,10 @@ namespace IxleTo.Tests
         [Fact]
         public void WithoutTheAgentConnectStartsTheShellDirectly()
         {
-            var host = new TcpListener(IPAddress.Loopback, 0);
-            host.Start();
+            var host = StartHost();
             try
             {
-                var controller = MakeController("remoteapplicationmode:i:1\r\nremoteapplicationwithouttsagent:i:1\r\n" + Shell, ((IPEndPoint)host.LocalEndpoint).Port);
+                var controller = MakeController("remoteapplicationmode:i:1\r\nremoteapplicationwithouttsagent:i:1\r\n" + Shell, PortOf(host));
                 var launched = new ManualResetEventSlim();
                 controller.OnSeamlessLaunchRequest += (s, e) => launched.Set();
                 controller.Connect();

@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Windows;
 
 namespace System.Runtime.CompilerServices
 {
@@ -22,6 +23,16 @@ namespace IxleTo.Tests
         internal static void PinClientOsVersion()
         {
             RdpController.OsVersion = new Version(10, 0);
+        }
+
+        /// <summary>A controller on a 1080-high screen with the blaze file's settings, as the program starts it.</summary>
+        internal static RdpController Controller(string blaze, double screenWidth = 1920)
+        {
+            var controller = new RdpController(new Rect(0, 0, screenWidth, 1080));
+            var settings = new BlazeSettings();
+            settings.SetBlazeFileContent(blaze);
+            controller.SetBlazeFileContent(settings);
+            return controller;
         }
 
         /// <summary>A loopback listener on a free port, standing in for the remote host.</summary>
