@@ -117,22 +117,20 @@ namespace IxleTo
                 my_count >= to_be_found_count)
                 return my_start_index;
 
-            // Reads to_be_found[0] and ptr_tbf + 1, not to_be_found_start_index, so the match
-            // always uses the pattern from index 0 with the clamped length. The overload below
-            // always passes a start index of 0.
-            byte b = to_be_found[0];
+            // The first pattern byte is scanned for, and the rest is compared from ptbf on.
+            byte b = to_be_found[to_be_found_start_index];
             to_be_found_start_index++;
             to_be_found_count--;
             fixed (byte* ptr_me = me)
             fixed (byte* ptr_tbf = to_be_found)
             {
                 byte* pme = ptr_me;
-                byte* ptbf = (ptr_tbf + 1);
-                int i, pos, length = me.Length;
+                byte* ptbf = (ptr_tbf + to_be_found_start_index);
+                int i, pos, length = my_start_index + my_count;
                 while (true)
                 {
-                    // The scan runs to me.Length, not to my_start_index + my_count, so a match may
-                    // lie beyond the requested count.
+                    // The scan ends at my_start_index + my_count, so a match lies within the
+                    // requested count.
                     for (pos = my_start_index; pos < length; pos++)
                         if (ptr_me[pos] == b)
                             break;
@@ -144,7 +142,7 @@ namespace IxleTo
                         return pos;
 
                     my_start_index = pos + 1;
-                    my_count = me.Length - my_start_index;
+                    my_count = length - my_start_index;
                     if (my_count < to_be_found_count)
                         return ret;
 

@@ -205,6 +205,10 @@ namespace IxleTo
         private UInt32 m_extended_payload_len_buf_idx = 0;
         private Byte[] m_extended_payload_len_buf = new Byte[Hybi_6_AndAbove_MAX_PAYLOAD_LEN_BYTES]; // 8 bytes max
         private UInt32 m_mask_key_buf_idx = 0;
+        /// <summary>
+        /// Text and binary frames carry the handshake reply and desktop data; ping and pong frames do not.
+        /// </summary>
+        private bool IsDataFrame => m_opcode < (byte)Hybi_6_AndAbove_1stByteFramingBits.OPCODE_8_CLOSE_CONNECTION;
 
         public UInt64  m_websocket_total_count = 0;
 
@@ -357,11 +361,10 @@ namespace IxleTo
                         var bytesread    = await sslStream.ReadAsync(m_WebSocketbuffer, 0, m_WebSocketbuffer.Length);
                         totalBytesRead   = bytesread;
                         sslbytestoread   = sslbytestoread + bytesread;
-                        // A zero-byte read is followed by a pause and another try while the stream
-                        // still reports CanRead.
+                        // A zero-byte read means the gateway closed the connection.
                         if (totalBytesRead == 0)
                         {
-                            ThreadUtilities.GuaranteedSleep(100);
+                            return new Tuple<byte[], int>(null, 0);
                         }
                     }
                     catch (IOException)
@@ -538,6 +541,7 @@ namespace IxleTo
                     catch (Exception e)
                     {
                         Console.WriteLine("Exception: {0}", e.Message);
+                        throw;
                     }
                     try
                     {
@@ -570,14 +574,14 @@ namespace IxleTo
                     catch (Exception e)
                     {
                         Console.WriteLine("exception inner " + e.Message.ToString());
-                        return;
+                        throw;
                     }
                 }
             }
             catch (Exception e)
             {
                 Console.WriteLine("exception outer " + e.Message.ToString());
-
+                throw;
             }
         }
 
@@ -758,6 +762,7 @@ namespace IxleTo
                         }
                         else if (Hybi_6_AndAbove_1stByteFramingBits.OPCODE_1_TEXT != (Hybi_6_AndAbove_1stByteFramingBits)(m_opcode) &&
                                  Hybi_6_AndAbove_1stByteFramingBits.OPCODE_2_BINARY != (Hybi_6_AndAbove_1stByteFramingBits)(m_opcode) &&
+                                 Hybi_6_AndAbove_1stByteFramingBits.OPCODE_9_PING != (Hybi_6_AndAbove_1stByteFramingBits)(m_opcode) &&
                                  Hybi_6_AndAbove_1stByteFramingBits.OPCODE_A_PONG != (Hybi_6_AndAbove_1stByteFramingBits)(m_opcode))
                         {
                             throw new Exception("Unsupported WebSocket header OPCODE '\n");
@@ -878,9 +883,13 @@ namespace IxleTo
                             }
                           
                             // m_toRDPClientbuffer is 1 MiB, so the accumulated payloads must fit
-                            // in that space before the reader drains them.
-                            Array.Copy(buffer.m_buffer, ui_byte_buf_idx, m_toRDPClientbuffer, positionintoRDPClientbuffer, i_remaing);                            
-                            positionintoRDPClientbuffer += (Int32)i_remaing;
+                            // in that space before the reader drains them. Ping and pong payloads
+                            // are not desktop data and are dropped.
+                            if (IsDataFrame)
+                            {
+                                Array.Copy(buffer.m_buffer, ui_byte_buf_idx, m_toRDPClientbuffer, positionintoRDPClientbuffer, i_remaing);
+                                positionintoRDPClientbuffer += (Int32)i_remaing;
+                            }
 
                         }
 
@@ -889,8 +898,8 @@ namespace IxleTo
                             // The first complete frame after connecting is the gateway handshake
                             // reply. It is parsed, not forwarded, and clearing the flag ends the
                             // read loop in ESGHandshake. Every later frame marks data ready for
-                            // ReadAsync.
-                            if (true == processESGHandshakeNegotiation)
+                            // ReadAsync. A ping or pong frame completes neither.
+                            if (true == processESGHandshakeNegotiation && IsDataFrame)
                             {
                                 processESGHandshakeNegotiation = false;
                                 if (true != parseESGHandshakeResponse())
@@ -898,7 +907,7 @@ namespace IxleTo
                                     throw new Exception("ESG handshake has failed\n");
                                 }
                             }
-                            else
+                            else if (IsDataFrame)
                             {
                                 PacketReadyToBeSent = true;
                             }

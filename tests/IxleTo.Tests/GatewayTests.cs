@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -189,6 +190,72 @@ namespace IxleTo.Tests
                 accept = Convert.ToBase64String(sha1.ComputeHash(Encoding.ASCII.GetBytes(request["Sec-WebSocket-Key"] + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
             byte[] bytes = Encoding.ASCII.GetBytes(answer.Replace("{accept}", accept));
             Assert.Equal(expected, new WebSocketHandshakeRespond(request, true).Parse(request, bytes, bytes.Length, true, out _));
+        }
+
+        [Theory]
+        [InlineData("\r\n", 9, 0, -1)]    // the pattern lies past the count searched
+        [InlineData("\r\ncd", 13, 2, 6)]  // the pattern starts at its given index
+        public void IndexOfSearchesOnlyTheGivenRangesOfBothArrays(string pattern, int count, int patternStart, int expected)
+        {
+            byte[] patternBytes = Encoding.ASCII.GetBytes(pattern);
+            Assert.Equal(expected, Indexing.IndexOf(Encoding.ASCII.GetBytes("abcxyzcd\r\nabc"), patternBytes, 0, count, patternStart, patternBytes.Length - patternStart));
+        }
+
+        /// <summary>
+        /// A TLS server on a free loopback port, with the gateway stand-in's certificate, serving one client.
+        /// </summary>
+        private static WebSocket ConnectTo(Action<SslStream> serve)
+        {
+            var listener = StartHost();
+            Task.Run(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                using (var ssl = new SslStream(client.GetStream()))
+                {
+                    ssl.AuthenticateAsServer(new X509Certificate2(PfxPath, ""));
+                    serve(ssl);
+                }
+                listener.Stop();
+            });
+            var webSocket = new WebSocket("localhost", PortOf(listener));
+            webSocket.ESGInitConnection(0, null, null, null, false);
+            return webSocket;
+        }
+
+        [Theory]
+        [InlineData("HTTP/1.1 403 Forbidden\r\nContent-Length: 0\r\n\r\n")]
+        [InlineData("HTTP/1.1 101 Switching Protocols\r\n")]
+        public void AnUpgradeThatIsRefusedOrCutShortFails(string answer)
+        {
+            WebSocket webSocket = ConnectTo(ssl =>
+            {
+                ssl.Read(new byte[4096], 0, 4096);
+                ssl.Write(Encoding.ASCII.GetBytes(answer));
+            });
+            Task upgrade = Task.Run(() => webSocket.UpgradeToWebSocketProtocol());
+            Assert.True(upgrade.ContinueWith(t => { }).Wait(TimeoutMs), "the upgrade did not end");
+            Assert.True(upgrade.IsFaulted);
+            webSocket.Dispose();
+        }
+
+        [Fact]
+        public void ReadingEndsWhenTheGatewayHangsUp()
+        {
+            WebSocket webSocket = ConnectTo(ssl => { });
+            Task<Tuple<byte[], int>> read = webSocket.ReadAsync();
+            Assert.True(read.Wait(TimeoutMs), "the read did not end");
+            Assert.Equal(0, read.Result.Item2);
+            webSocket.Dispose();
+        }
+
+        [Fact]
+        public void APingBetweenDataFramesIsNoDesktopData()
+        {
+            var webSocket = new WebSocket("localhost", 443) { processESGHandshakeNegotiation = false };
+            byte[] frames = { 0x89, 2, (byte)'h', (byte)'i', 0x82, 3, (byte)'a', (byte)'b', (byte)'c' };
+            webSocket.UnencapsulateDataFromWebsocket(new WebSocket.Buffer((uint)frames.Length) { m_buffer = frames }, frames.Length);
+            Assert.True(webSocket.PacketReadyToBeSent);
+            Assert.Equal("abc", Encoding.ASCII.GetString(webSocket.m_toRDPClientbuffer, 0, webSocket.positionintoRDPClientbuffer));
         }
     }
 }
