@@ -134,7 +134,7 @@ namespace IxleTo
 
                     m_rdpControlStream = m_ESG_client_tcp.GetStream();
 
-                    DebuggingEx.VerboseDebugMessage("*** ListenLocalSocket: Before getWebSocket {m_clientWebSocket} ");
+                    DebuggingEx.VerboseDebugMessage($"*** ListenLocalSocket: Before getWebSocket {m_clientWebSocket} ");
 
                     // A fresh gateway socket is created for each local client. The host and port
                     // are re-parsed from esgConnectionInfo every time.
@@ -177,6 +177,9 @@ namespace IxleTo
                             m_rdpControlStream?.Dispose();
                             m_rdpControlStream = null;
                         }
+                        // Both ends are closed now, which ends the other task; it must end before
+                        // the next client's streams take these fields.
+                        Task.WaitAll(localTask, remoteTask);
                     }
                     catch (Exception e)
                     {

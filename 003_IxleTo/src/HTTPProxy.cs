@@ -67,12 +67,18 @@ namespace IxleTo
                 }
                 else
                 {
-                    // A failed direct connection throws out of the loop, so later entries are not
-                    // tried.
-                    tcpClient = new TcpClient(targetServerIP, targetPort);
-                    if (tcpClient.Connected)
+                    // A failed direct connection is only logged too, and the next entry is tried.
+                    try
                     {
-                        break;
+                        tcpClient = new TcpClient(targetServerIP, targetPort);
+                        if (tcpClient.Connected)
+                        {
+                            break;
+                        }
+                    }
+                    catch (Exception exp)
+                    {
+                        DebuggingEx.VerboseDebugMessage("*** RDP Server is down " + exp.Message + $" RdpServer: {targetServerIP} RdpPort {targetPort} ");
                     }
                 }
             }

@@ -155,13 +155,15 @@ namespace IxleTo
                         var taskToProxy = Task.Run(ReceiveDataOnRDPClient);
                         var taskTRDP = Task.Run(ReceiveDataFromProxy);
                         // Returns when either direction stops; 0 means proxy-to-client finished, 1
-                        // means client-to-proxy finished. The other task may keep running against
-                        // the same streams while the next client is accepted.
+                        // means client-to-proxy finished. Both connections are then closed, which
+                        // ends the other task, before the next client is accepted.
                         int taskAwait = Task.WaitAny(taskTRDP, taskToProxy);
                         if (taskAwait == 1 || taskAwait == 0)
                         {
                             DebuggingEx.VerboseDebugMessage("*** taskAwait finished: " + taskAwait);
                         }
+                        Terminate("Relay");
+                        Task.WaitAll(taskTRDP, taskToProxy);
                     }
                     catch (Exception exp)
                     {

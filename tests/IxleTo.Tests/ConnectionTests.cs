@@ -193,7 +193,7 @@ namespace IxleTo.Tests
         }
 
         [Fact]
-        public void TheProxyRelayWithADirectEntryCarriesBytesBothWays()
+        public void TheProxyRelayWithADirectEntryCarriesBytesBothWaysUntilTheHostHangsUp()
         {
             var host = StartHost();
             var local = new TcpListener(IPAddress.Loopback, 0);
@@ -222,6 +222,8 @@ namespace IxleTo.Tests
                         serverStream.Write(Encoding.ASCII.GetBytes("pong"), 0, 4);
                         Assert.Equal("pong", ReadText(controlStream, 4));
                     }
+                    // The host hung up: the relay closes the local client before it takes the next one.
+                    Assert.Equal("", ReadText(controlStream, 1));
                 }
             }
             finally
@@ -229,6 +231,15 @@ namespace IxleTo.Tests
                 local.Stop();
                 host.Stop();
             }
+        }
+
+        [Fact]
+        public void ARefusedDirectEntryGoesOnToTheNextEntry()
+        {
+            var host = StartHost();
+            int port = PortOf(host);
+            host.Stop();
+            Assert.Null(HTTPProxy.ConnectViaHTTPProxy("127.0.0.1", port, "direct;direct", null, null));
         }
 
         private static string ReadText(NetworkStream stream, int length)
