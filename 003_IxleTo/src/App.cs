@@ -89,7 +89,7 @@ namespace IxleTo
 			{
 				return false;
 			}
-			if (xDocument != null && xDocument.Root.Descendants("Accept").Any((XElement a) => a.Value.EqualsInvariantIgnoreCase(m_CertificateHost)))
+			if (xDocument != null && xDocument.Root.Descendants("Accept").Any((XElement a) => a.Value.EqualsInvariantIgnoreCase(m_CertificateHost) && (string)a.Attribute("Certificate") == cert.GetCertHashString()))
 			{
 				return true;
 			}
@@ -112,7 +112,7 @@ namespace IxleTo
 				{
 					xDocument = new XDocument(new XElement("CertificateSettings"));
 				}
-				xDocument.Root.Add(new XElement("Accept", m_CertificateHost));
+				xDocument.Root.Add(new XElement("Accept", new XAttribute("Certificate", cert.GetCertHashString()), m_CertificateHost));
 				try
 				{
 					if (!Directory.Exists(Path.GetDirectoryName(path)))
@@ -540,6 +540,11 @@ namespace IxleTo
 			{
 				m_MainWindow.Dispose();
 				m_MainWindow = null;
+			}
+			if (disposing && m_AccessPadConnection != null)
+			{
+				m_AccessPadConnection.Dispose();
+				m_AccessPadConnection = null;
 			}
 		}
 

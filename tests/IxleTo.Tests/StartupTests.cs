@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.Security;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
@@ -149,9 +150,10 @@ namespace IxleTo.Tests
         }
 
         [Theory]
-        [InlineData("LocalHost:8443", true)]
-        [InlineData("bad.example:443", false)]
-        public void CertificateErrorIsAcceptedOrRejectedByTheSavedLists(string host, bool accepted)
+        [InlineData("LocalHost:8443", "localhost.pfx", true)]
+        [InlineData("bad.example:443", "localhost.pfx", false)]
+        [InlineData("localhost:8443", "ca.crt", null)]
+        public void CertificateErrorIsAcceptedOrRejectedByTheSavedLists(string host, string certificateFile, bool? accepted)
         {
             string dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
             string folder = Path.Combine(Path.GetTempPath(), "IxleTo.StartupTests." + Guid.NewGuid().ToString("N"));
@@ -162,10 +164,19 @@ namespace IxleTo.Tests
                 // backslash as a folder separator under Mono too.
                 string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lorsalia Software", "IxleToCertificateSettings.xml");
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
-                new XDocument(new XElement("CertificateSettings", new XElement("Reject", "bad.example:443"), new XElement("Accept", "localhost:8443"))).SaveUtf8(path);
+                // The gateway stand-in's certificates that .ci/run makes: the accepted entry is the localhost one.
+                var saved = new X509Certificate2("/tmp/ixleto-esg-cert/localhost.pfx", "");
+                new XDocument(new XElement("CertificateSettings", new XElement("Reject", "bad.example:443"),
+                    new XElement("Accept", new XAttribute("Certificate", saved.GetCertHashString()), "localhost:8443"))).SaveUtf8(path);
                 var app = new App();
                 Set(app, "m_CertificateHost", host);
-                Assert.Equal(accepted, (bool)Call(app, "ValidateServerCertficate", null, null, null, SslPolicyErrors.RemoteCertificateNameMismatch));
+                object[] args = { null, new X509Certificate2("/tmp/ixleto-esg-cert/" + certificateFile, ""), null, SslPolicyErrors.RemoteCertificateNameMismatch };
+                if (accepted == null)
+                    // Another certificate for an accepted host is not taken from the list: the user is asked, with WPF's
+                    // prompt, which the stand-in has no Application for.
+                    Assert.Throws<TargetInvocationException>(() => Call(app, "ValidateServerCertficate", args));
+                else
+                    Assert.Equal(accepted, (bool)Call(app, "ValidateServerCertficate", args));
             }
             finally
             {
