@@ -102,6 +102,7 @@ namespace IxleTo
         private void Window_Closed(object sender, EventArgs e)
         {
             // After this DataContext is null, so ViewModel returns null from here on.
+            Win32.SystemEvents.DisplaySettingsChanged -= DisplaySettingsChanged;
             ViewModel?.Dispose();
             DataContext = null;
         }
@@ -631,7 +632,7 @@ namespace IxleTo
             }
         }
 
-        private void RdpSeamlessLaunchRequest(object sender, EventArgs e)
+        private async void RdpSeamlessLaunchRequest(object sender, EventArgs e)
         {
             DebuggingEx.VerboseDebugMessage(nameof(RdpSeamlessLaunchRequest));
             if (ViewModel.Controller.RemoteApplicationMode)
@@ -643,8 +644,9 @@ namespace IxleTo
             }
             if (ViewModel.Controller.BlockScreenShots)
             {
-                BlockScreenShotSeamlessWindow();
-                ViewModel.Controller.RdpAxControl.Refresh();
+                // The wait for the remote application's window runs off the UI thread.
+                await System.Threading.Tasks.Task.Run(BlockScreenShotSeamlessWindow);
+                ViewModel?.Controller.RdpAxControl.Refresh();
             }
         }
 
@@ -861,7 +863,7 @@ namespace IxleTo
                     Height -= h - hc;
                     UpdateLayout();
                     ViewModel.Controller.ResizeRdpSession(targetWidth, targetHeight);
-                    SetAxContainerSize(targetWidth, targetHeight);
+                    SetAxContainerSize(wc, hc);
                 }
                 else if (resizeOption == ResizeOption.NoResize)
                 {
@@ -916,7 +918,7 @@ namespace IxleTo
         {
             // Find window handle and remove properties which cause problems with SetWindowDisplayAffinity
             IntPtr hwndMyWindow = IntPtr.Zero;
-            // Polls every 500 ms for up to 60 seconds on the calling thread, waiting for the first
+            // Polls every 500 ms for up to 60 seconds on a thread-pool thread, waiting for the first
             // window of the named class. If none appears, only the timer below applies the block.
             var sw = Stopwatch.StartNew();
             while (sw.Elapsed < TimeSpan.FromSeconds(60))
@@ -950,9 +952,10 @@ namespace IxleTo
             // Collects the windows of every thread of the process. EnumThreadWindows lists only
             // non-child windows, and the callback always returns true so the listing never stops
             // early.
-            foreach (ProcessThread thread in Process.GetProcessById(processId).Threads)
-                EnumThreadWindows(thread.Id,
-                   (hWnd, lParam) => { handles.Add(hWnd); return true; }, IntPtr.Zero);
+            using (Process process = Process.GetProcessById(processId))
+                foreach (ProcessThread thread in process.Threads)
+                    EnumThreadWindows(thread.Id,
+                       (hWnd, lParam) => { handles.Add(hWnd); return true; }, IntPtr.Zero);
 
             return handles;
         }

@@ -17,7 +17,7 @@ namespace Lorsalia.RdpWebConnector.OtherAdmin
           Directory.CreateDirectory(Path.GetDirectoryName(logFile));
         // Without arguments the text skips string.Format, so braces in it cannot throw.
         File.AppendAllText(logFile,
-            string.Format("{0} {1}\r\n", DateTime.Now.ToString("hh:mm:ss.fff"),
+            string.Format("{0} {1}\r\n", DateTime.Now.ToString("HH:mm:ss.fff"),
             parms.Length > 0 ? string.Format(message, parms) : message));
       }
       catch
