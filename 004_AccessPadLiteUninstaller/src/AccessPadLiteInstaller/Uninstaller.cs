@@ -158,8 +158,8 @@ namespace AccessPadLiteInstaller
             }
             catch (Exception e)
             {
+                // The uninstall itself does not need the runtime, so a failed download only goes to the log.
                 Log(string.Format("exception: '{0}', {1} ", prerequisiteUri, e));
-                Environment.Exit(1);
             }
             try
             {
