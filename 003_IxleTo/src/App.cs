@@ -89,7 +89,8 @@ namespace IxleTo
 			{
 				return false;
 			}
-			if (xDocument != null && xDocument.Root.Descendants("Accept").Any((XElement a) => a.Value.EqualsInvariantIgnoreCase(m_CertificateHost) && (string)a.Attribute("Certificate") == cert.GetCertHashString()))
+			string certificateHash = cert.GetCertHashString();
+			if (xDocument != null && xDocument.Root.Descendants("Accept").Any((XElement a) => a.Value.EqualsInvariantIgnoreCase(m_CertificateHost) && (string)a.Attribute("Certificate") == certificateHash))
 			{
 				return true;
 			}
@@ -112,7 +113,7 @@ namespace IxleTo
 				{
 					xDocument = new XDocument(new XElement("CertificateSettings"));
 				}
-				xDocument.Root.Add(new XElement("Accept", new XAttribute("Certificate", cert.GetCertHashString()), m_CertificateHost));
+				xDocument.Root.Add(new XElement("Accept", new XAttribute("Certificate", certificateHash), m_CertificateHost));
 				try
 				{
 					if (!Directory.Exists(Path.GetDirectoryName(path)))

@@ -233,7 +233,7 @@ namespace IxleTo.Tests
                 ssl.Write(Encoding.ASCII.GetBytes(answer));
             });
             Task upgrade = Task.Run(() => webSocket.UpgradeToWebSocketProtocol());
-            Assert.True(upgrade.ContinueWith(t => { }).Wait(TimeoutMs), "the upgrade did not end");
+            WaitFor(() => upgrade.IsCompleted, "the upgrade ends");
             Assert.True(upgrade.IsFaulted);
             webSocket.Dispose();
         }
