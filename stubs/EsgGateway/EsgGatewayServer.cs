@@ -1,5 +1,5 @@
 // Stand-in for the Lorsalia Secure Gateway, written from the IxleTo client's code only (WebSocket.cs, ESGConnection.cs,
-// Handshake.cs, MsgParser.cs in 003_IxleTo/src); it shares none of the client's classes.
+// Handshake.cs, MsgParser.cs in IxleTo/src); it shares none of the client's classes.
 using System;
 using System.Collections.Generic;
 using System.IO;
