@@ -32,7 +32,7 @@ namespace AccessPadLiteInstaller
                 MessageBox.Show("Only runs on 64 bit Operating Sytems", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
                 Environment.Exit(1);
             }
-            InstallPrerequsites();
+            InstallPrerequisites();
             return new LightWeightInstaller(ProductGuid,
                                                 ProductDisplayName,
                                                 Path.Combine(LorsaliaAppDataInstallFolder,ProductDisplayName),
@@ -46,7 +46,7 @@ namespace AccessPadLiteInstaller
                                                 "\"-accesspad\" \"%1\"");
         }
 
-        internal static void InstallPrerequsites()
+        internal static void InstallPrerequisites()
         {
             // Prerequisites
             // https://aka.ms/vs/16/release
