@@ -50,17 +50,17 @@ namespace AccessPadLiteInstaller
         {
             // Prerequisites
             // https://aka.ms/vs/16/release
-            const string download17URL = "https://aka.ms/vs/16/release";
-            const string download17FileName = "VC_redist.x64.exe";
-            const string reg16location = @"SOFTWARE\WOW6432Node\Microsoft\VisualStudio\14.0\VC\Runtimes\x64";
+            const string runtimeDownloadUrl = "https://aka.ms/vs/16/release";
+            const string runtimeFileName = "VC_redist.x64.exe";
+            const string runtimeRegistryKey = @"SOFTWARE\WOW6432Node\Microsoft\VisualStudio\14.0\VC\Runtimes\x64";
             string commandLineArgs = "  /install /quiet";
             Log("****************************************************************************************************************************************************");
             Log("starting checks for all prerequisites");
             Log("****************************************************************************************************************************************************");
-            if (CheckRuntimeNeedsToBeInstalled(reg16location))
+            if (CheckRuntimeNeedsToBeInstalled(runtimeRegistryKey))
             {
                 Log("runtime VC 15 is not installed");
-                DownloadAndInstallPrerequisite(download17URL, download17FileName, download17FileName, commandLineArgs);
+                DownloadAndInstallPrerequisite(runtimeDownloadUrl, runtimeFileName, runtimeFileName, commandLineArgs);
             }
             else
             {
@@ -76,7 +76,7 @@ namespace AccessPadLiteInstaller
             File.AppendAllText(Path.Combine(Path.GetTempPath(), logFileName), dateTime.ToString() + "      " + message + "\r\n");
         }
 
-        internal static bool CheckRuntimeNeedsToBeInstalled(string reg16location)
+        internal static bool CheckRuntimeNeedsToBeInstalled(string runtimeRegistryKey)
         {
             var install = true;
             Log("Begin Check CheckRuntime15NeedsToBeInstalled");
@@ -88,7 +88,7 @@ namespace AccessPadLiteInstaller
                     {
                         Log(string.Format("log key {0} opened", localKey));
 
-                        using (var subKey = localKey.OpenSubKey(reg16location))
+                        using (var subKey = localKey.OpenSubKey(runtimeRegistryKey))
                         {
                             Log(string.Format("sublocalKey key {0} opened", subKey));
 

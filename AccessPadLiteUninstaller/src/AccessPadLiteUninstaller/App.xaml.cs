@@ -33,10 +33,9 @@ namespace AccessPadLiteUninstaller
                     newArgs.Append(" ");
                     newArgs.Append(newArg);
                 }
-                string newArgsStr = newArgs.ToString();
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo() 
                 { 
-                    Arguments = newArgsStr,
+                    Arguments = newArgs.ToString(),
                     WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden,
                     FileName = tempLocation
                 });
