@@ -5,14 +5,12 @@ using System.Threading;
 using Lorsalia.Network.Sessions;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using Lorsalia.Security.Encryption;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Security.Cryptography;
 using System.DirectoryServices.AccountManagement;
 using System.DirectoryServices;
 using System.ServiceProcess;
-using Lorsalia.Host.ComCommands;
 using System.Net.Sockets;
 using System.Management;
 

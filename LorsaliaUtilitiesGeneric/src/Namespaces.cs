@@ -1,9 +1,0 @@
-// Namespaces that SessionChangeNotifier.cs imports but that hold nothing it uses.
-
-namespace Lorsalia.Security.Encryption
-{
-}
-
-namespace Lorsalia.Host.ComCommands
-{
-}
