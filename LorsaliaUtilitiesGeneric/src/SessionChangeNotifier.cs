@@ -1,18 +1,6 @@
 using System;
-using System.Runtime.InteropServices;
-using CURRENT_USER_PROCESS_SID = System.Nullable<System.Guid>;
 using System.Threading;
 using Lorsalia.Network.Sessions;
-using System.Windows.Forms;
-using Microsoft.Win32;
-using System.Security.AccessControl;
-using System.Security.Principal;
-using System.Security.Cryptography;
-using System.DirectoryServices.AccountManagement;
-using System.DirectoryServices;
-using System.ServiceProcess;
-using System.Net.Sockets;
-using System.Management;
 
 namespace Lorsalia.Utilities.Generic{
     /// <summary>
