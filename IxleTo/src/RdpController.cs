@@ -1818,11 +1818,11 @@ namespace IxleTo
                 DebuggingEx.VerboseDebugMessage(string.Format("OnAutoReconnecting {0} {1}", e.attemptCount, (DisconnectReason)e.disconnectReason));
                 return MSTSCLib.AutoReconnectContinueState.autoReconnectContinueAutomatic;
             };
-            // Only the version 9 control forwards OnAutoReconnecting2 to HandleOnAutoReconnected2.
+            // Only the version 9 control forwards OnAutoReconnecting2 to HandleOnAutoReconnecting2.
             client.OnAutoReconnecting2 += (object s, IMsTscAxEvents_OnAutoReconnecting2Event e) =>
             {
                 DebuggingEx.VerboseDebugMessage(string.Format("OnAutoReconnecting2 {0} {1} {2}", e.attemptCount, (DisconnectReason)e.disconnectReason, e.networkAvailable));
-                HandleOnAutoReconnected2(s, e);
+                HandleOnAutoReconnecting2(s, e);
             };
             client.OnChannelReceivedData += (object s, IMsTscAxEvents_OnChannelReceivedDataEvent e) =>
             {
@@ -1961,7 +1961,7 @@ namespace IxleTo
         /// Each reported attempt reruns SetupDataConnection. For ESG and proxy modes that builds a
         /// new data transfer on the existing listener.
         /// </summary>
-        private void HandleOnAutoReconnected2(object s, IMsTscAxEvents_OnAutoReconnecting2Event e)
+        private void HandleOnAutoReconnecting2(object s, IMsTscAxEvents_OnAutoReconnecting2Event e)
         {
             SetupDataConnection();
         }

@@ -147,7 +147,7 @@ namespace IxleTo.Tests
                 using (RdpController controller = ConnectThroughGateway(gateway, PortOf(host)))
                 {
                     WaitFor(() => !string.IsNullOrEmpty(ReconnectClass.Token), "the first reply is read");
-                    // MainWindow.RdpSessionLoggedIn marks the login; HandleOnAutoReconnected2 sets up the next connection.
+                    // MainWindow.RdpSessionLoggedIn marks the login; HandleOnAutoReconnecting2 sets up the next connection.
                     ReconnectClass.ConnectionDone = true;
                     Client(controller).Disconnect();
                     controller.SetupDataConnection();
