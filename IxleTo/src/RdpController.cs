@@ -466,7 +466,7 @@ namespace IxleTo
                     // A FullAddress with no port parses to 0, which means the standard RDP port.
                     // Example: "srv01" gives srv01 and 3389, and "srv01:3390" keeps 3390.
                     if (theTargetServerPort == 0)
-                        theTargetServerPort = 3389;
+                        theTargetServerPort = BlazeSettings.DEFAULT_RDP_PORT;
                     pdt.m_targetServerPort = theTargetServerPort.ToString();
 
                     try
@@ -502,7 +502,7 @@ namespace IxleTo
                 // The gateway defaults to 443 when ESGFullAddress has no port, while the RDP
                 // target below defaults to 3389.
                 if (thePort == 0)
-                    thePort = 443;
+                    thePort = BlazeSettings.DEFAULT_ESG_PORT;
                 dataTransfer.esgPort = thePort.ToString();
                 dataTransfer.ProxyMode = ProxyMode;
                 if (ProxyMode != (int)ProxyModeType.MODE_DIRECT)
@@ -514,7 +514,7 @@ namespace IxleTo
                 int theIpPort;
                 NetworkUtilities.ParseHostAndPort(FullAddress, 0, out dataTransfer.rdpServerIP, out theIpPort);
                 if (theIpPort == 0)
-                    theIpPort = 3389;
+                    theIpPort = BlazeSettings.DEFAULT_RDP_PORT;
                 dataTransfer.rdpServerPort = theIpPort.ToString();
                 // Gateway credentials are chosen in a fixed order: a reconnect token first, then
                 // the ticket client id, then the gateway's own user and password, then the session
@@ -940,7 +940,7 @@ namespace IxleTo
             int thePort;
             NetworkUtilities.ParseHostAndPort(FullAddress, 0, out theServer, out thePort);
             Client7.Server = theServer;
-            if ((thePort != 3389) && (thePort != 0))
+            if ((thePort != BlazeSettings.DEFAULT_RDP_PORT) && (thePort != 0))
             {
                 Client7.AdvancedSettings2.RDPPort = thePort;
             }
