@@ -1404,7 +1404,7 @@ namespace IxleTo
 
                 Client7.AdvancedSettings2.RedirectSmartCards = RedirectSmartCards;
                 // Any non-zero RedirectPrinters value turns printer redirection on.
-                Client7.AdvancedSettings2.RedirectPrinters = RedirectPrinters != 0;
+                Client7.AdvancedSettings2.RedirectPrinters = RedirectPrinters != RdpRedirectPrinters.Off;
                 Client7.AdvancedSettings2.RedirectPorts = RedirectPorts;
                 Client7.AdvancedSettings2.SmartSizing = false;
                 Client7.AdvancedSettings6.RedirectClipboard = RedirectClipboard;
@@ -1523,7 +1523,7 @@ namespace IxleTo
                 // ConnectionSettings(string), not the real host name.
                 if (UseESG)
                 {
-                    Client7.AdvancedSettings7.AuthenticationLevel = 0;
+                    Client7.AdvancedSettings7.AuthenticationLevel = (uint)MsRdpAuthenticationLevel.NoAuthentication;
                 }
                 else
                 {
