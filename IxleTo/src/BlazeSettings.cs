@@ -767,7 +767,7 @@ namespace IxleTo
             // so a bound selection compares equal to the enum property.
             return Enum.GetValues(typeof(T)).Cast<T>()
                 .Where(v => v.GetDescription() != EXCLUDE_ENUM)
-                .Select(v => new EnumDisplayInfo { Value = (object)v, Label = v.GetDescription() })
+                .Select(v => new EnumDisplayInfo { Value = v, Label = v.GetDescription() })
                 .ToList();
         }
 
