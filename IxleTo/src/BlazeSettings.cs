@@ -527,49 +527,49 @@ namespace IxleTo
         //“sso kerberos spn”
         public string SsoKerberosSPN
         {
-            get { return BlazeString("sso kerberos spn") ?? null; }
+            get { return BlazeString("sso kerberos spn"); }
         }
 
         //“sso kerberos t1”
         public string SsoKerberosT1
         {
-            get { return BlazeString("sso kerberos t1") ?? null; }
+            get { return BlazeString("sso kerberos t1"); }
         }
 
         //“sso kerberos t2”
         public string SsoKerberosT2
         {
-            get { return BlazeString("sso kerberos t2") ?? null; }
+            get { return BlazeString("sso kerberos t2"); }
         }
 
         //“sso oauth t1”
         public string SsoOAuthT1
         {
-            get { return BlazeString("sso oauth t1") ?? null; }
+            get { return BlazeString("sso oauth t1"); }
         }
 
         //“sso oauth t2”
         public string SsoOAuthT2
         {
-            get { return BlazeString("sso oauth t2") ?? null; }
+            get { return BlazeString("sso oauth t2"); }
         }
 
         //“sso oauth username claim”
         public string SsoOAuthUsernameClaim
         {
-            get { return BlazeString("sso oauth username claim") ?? null; }
+            get { return BlazeString("sso oauth username claim"); }
         }
 
         //“sso saml t1”
         public string SsoSamlT1
         {
-            get { return BlazeString("sso saml t1") ?? null; }
+            get { return BlazeString("sso saml t1"); }
         }
 
         //“sso saml t2”
         public string SsoSamlT2
         {
-            get { return BlazeString("sso saml t2") ?? null; }
+            get { return BlazeString("sso saml t2"); }
         }
 
         public bool KerberosMode
