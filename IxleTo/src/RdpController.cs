@@ -391,7 +391,7 @@ namespace IxleTo
             }
         }
 
-        private bool m_CurentSessionSupportsReconnect = true;
+        private bool m_CurrentSessionSupportsReconnect = true;
         private bool m_LoggedIn;
 
         private bool ReconnectCanBeUsed
@@ -400,7 +400,7 @@ namespace IxleTo
             {
                 // This follows the same rule as UpdateDisplaySettingsCanBeUsed. Reconnect needs
                 // the client and session flags, plus server support once m_ServerSide is known.
-                return m_ClientSide.ClientSupportsReconnect && m_CurentSessionSupportsReconnect &&
+                return m_ClientSide.ClientSupportsReconnect && m_CurrentSessionSupportsReconnect &&
                     (m_ServerSide != null && m_ServerSide.ServerSupportsReconnect || m_ServerSide == null);
             }
         }
@@ -861,7 +861,7 @@ namespace IxleTo
         /// </summary>
         public bool ResizeRdpSession(int width, int height)
         {
-            using (Traced.Block(string.Format("UpdateSessionDisplaySettings (request) New={0}/{1} Current={2}/{3} {4} {5} {6} {7}", width, height, Client7.DesktopWidth, Client7.DesktopHeight, UpdateDisplaySettingsCanBeUsed, ReconnectCanBeUsed, m_CurrentSessionSupportsUpdateDisplaySettings, m_CurentSessionSupportsReconnect)))
+            using (Traced.Block(string.Format("UpdateSessionDisplaySettings (request) New={0}/{1} Current={2}/{3} {4} {5} {6} {7}", width, height, Client7.DesktopWidth, Client7.DesktopHeight, UpdateDisplaySettingsCanBeUsed, ReconnectCanBeUsed, m_CurrentSessionSupportsUpdateDisplaySettings, m_CurrentSessionSupportsReconnect)))
             {
                 // Reconnecting is set and cleared by the auto-reconnect handlers in
                 // SetEventHandlers, so no resize is attempted while the control is re-establishing
@@ -917,7 +917,7 @@ namespace IxleTo
                                 // After one failed Reconnect, ReconnectCanBeUsed and
                                 // AutoResizeEnabled report false, and later calls return false
                                 // here.
-                                m_CurentSessionSupportsReconnect = false;
+                                m_CurrentSessionSupportsReconnect = false;
                                 Traced.Message("UpdateSessionDisplaySettings error " + e.Message);
                             }
                         }
