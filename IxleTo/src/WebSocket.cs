@@ -355,12 +355,10 @@ namespace IxleTo
                 while (sslStream.CanRead)
                 {
                     Int32 totalBytesRead = 0;
-                    Int32 sslbytestoread = 0;
                     try
                     {
                         var bytesread    = await sslStream.ReadAsync(m_WebSocketbuffer, 0, m_WebSocketbuffer.Length);
                         totalBytesRead   = bytesread;
-                        sslbytestoread   = sslbytestoread + bytesread;
                         // A zero-byte read means the gateway closed the connection.
                         if (totalBytesRead == 0)
                         {
@@ -449,8 +447,6 @@ namespace IxleTo
         {
             byte[] handshakeMessage = ESGConnection.ESGHandshakeMessageBuilder(rdpServerIP, rdpServerPort, Username, ConnectToken, Username, Password, wcClient);
 
-            SocketAsyncEventArgs m_writeAsyncArgs;
-            m_writeAsyncArgs = new SocketAsyncEventArgs();
             byte[] handshakeMessageResponse = new byte[102400];
 
 
@@ -517,8 +513,7 @@ namespace IxleTo
             Byte[] handshake_request_buffer = m_websocket_request.ToWire();
             try
             {
-                byte[] handshakerequest = handshake_request_buffer;
-                sslStream.Write(handshakerequest, 0, handshakerequest.Length);
+                sslStream.Write(handshake_request_buffer, 0, handshake_request_buffer.Length);
 
                 m_http_request_bytes_read = 0;
                 Int32 count = 0;
@@ -723,12 +718,6 @@ namespace IxleTo
         /// </summary>
         public void UnencapsulateDataFromWebsocket(Buffer buffer, int bytesRead)
         {
-            Buffer wsBuffer   = new Buffer((uint)bytesRead);
-            Array.Copy(buffer.m_buffer, 0, wsBuffer.m_buffer, 0, bytesRead);
-
-            byte[] c_buf    = new byte[bytesRead];
-            Array.Copy(wsBuffer.m_buffer, c_buf, bytesRead);
-
             bool bValidProtocolMsg      = true;
             UInt32 ui_byte_buf_idx      = 0;
             UInt32 ui_byte_buf_count    = (UInt32)bytesRead;
