@@ -269,7 +269,7 @@ namespace IxleTo
                 " proxyUser "+ proxyUser + " proxyPassword "+ (StringUtilities.IsNullOrEmpty(proxyPassword) ? "" : "********") + " wcClient "+ wcClient.ToString());
             try
             {
-                if (0 != proxyMode && !StringUtilities.IsNullOrEmpty(proxyServers))
+                if ((int)ProxyModeType.MODE_DIRECT != proxyMode && !StringUtilities.IsNullOrEmpty(proxyServers))
                 {
                     ProxyDataTransfer pdt = new ProxyDataTransfer();
                     pdt.m_proxyPassword = proxyPassword;
@@ -288,7 +288,7 @@ namespace IxleTo
             catch (SocketException e)
             {
                 Debugging.DebugMessage("[{0}]", e.Message);
-                if (0 != proxyMode && !StringUtilities.IsNullOrEmpty(proxyServers))
+                if ((int)ProxyModeType.MODE_DIRECT != proxyMode && !StringUtilities.IsNullOrEmpty(proxyServers))
                     Debugging.DebugMessage("Cannot connect to Proxy Server, is IP & Port configured correctly ? Is Proxy running ? proxyServers: " + proxyServers + " proxyMode: " + proxyMode.ToString());
                 throw;
             }
@@ -426,13 +426,13 @@ namespace IxleTo
         public async Task WriteAsync(byte[] m_RDPbuffer, int bytesRead)
         {
             Buffer wsBuffer = new Buffer((uint)bytesRead + GATEWAY_C2S_DATA_ENCAPSULATION_LENGTH);
-            Array.Copy(m_RDPbuffer, 0, wsBuffer.m_buffer, GATEWAY_C2S_DATA_ENCAPSULATION_LENGTH, (Int32)bytesRead);
+            Array.Copy(m_RDPbuffer, 0, wsBuffer.m_buffer, GATEWAY_C2S_DATA_ENCAPSULATION_LENGTH, bytesRead);
             int noffset = (int)GATEWAY_C2S_DATA_ENCAPSULATION_LENGTH;
             int noverallMsgLen = bytesRead;
             // EncapsulateDataForWebsocket takes the frame length from this field, so it must be
             // set first.
             this.m_websocket_total_count = (UInt64)noverallMsgLen;
-            EncapsulateDataForWebsocket(ref wsBuffer, ref noverallMsgLen, out noffset, 0x02);
+            EncapsulateDataForWebsocket(ref wsBuffer, ref noverallMsgLen, out noffset, (byte)Hybi_6_AndAbove_1stByteFramingBits.OPCODE_2_BINARY);
             await sslStream.WriteAsync(wsBuffer.m_buffer, noffset, noverallMsgLen);
         }
 
@@ -461,7 +461,7 @@ namespace IxleTo
             this.m_websocket_total_count = (UInt64)noverallMsgLen;
 
 
-            EncapsulateDataForWebsocket(ref wsBuffer, ref noverallMsgLen, out noffset, 0x01);
+            EncapsulateDataForWebsocket(ref wsBuffer, ref noverallMsgLen, out noffset, (byte)Hybi_6_AndAbove_1stByteFramingBits.OPCODE_1_TEXT);
             try
             {
                 await sslStream.WriteAsync(wsBuffer.m_buffer, noffset, noverallMsgLen);
@@ -675,14 +675,14 @@ namespace IxleTo
                 offset = m_read_offset;
                 return;
             }
-            Byte dataOpCode = (Byte)(encapsulationType | 0x80);
+            Byte dataOpCode = (Byte)(encapsulationType | (Byte)Hybi_6_AndAbove_1stByteFramingBits.FIN_BIT);
             Byte mMaskBitsOnly = (Byte)Hybi_6_AndAbove_2ndByteFramingBits.MASK_BIT;    // MASK_BIT/*0x80*/
             // Short form: bytes 8..13 hold opcode, length|MASK, and a 4-byte mask key. For a
             // 100-byte payload the frame starts at offset 8 and is 106 bytes long.
             if (m_websocket_total_count < 126)
             {
                 buffer.m_buffer[m_read_offset - 6] = dataOpCode;
-                buffer.m_buffer[m_read_offset - 5] = (Byte)((Byte)m_websocket_total_count | (Byte)mMaskBitsOnly);
+                buffer.m_buffer[m_read_offset - 5] = (Byte)((Byte)m_websocket_total_count | mMaskBitsOnly);
                 // Clear Mask Bytes 
                 Array.Clear(buffer.m_buffer, m_read_offset - 4, 4);
                 bytesRead = bytesRead + 6;
@@ -734,7 +734,7 @@ namespace IxleTo
                         // otherwise an exception is thrown.
                         m_got_fin = ((buffer.m_buffer[ui_byte_buf_idx] & (byte)(Hybi_6_AndAbove_1stByteFramingBits.FIN_BIT)) == (byte)(Hybi_6_AndAbove_1stByteFramingBits.FIN_BIT));
 
-                        m_opcode = (byte)((byte)(buffer.m_buffer[ui_byte_buf_idx]) & (byte)(Hybi_6_AndAbove_1stByteFramingBits.OPCODE_MASK));
+                        m_opcode = (byte)(buffer.m_buffer[ui_byte_buf_idx] & (byte)(Hybi_6_AndAbove_1stByteFramingBits.OPCODE_MASK));
 
 
                         if (false == m_got_fin)
@@ -861,7 +861,7 @@ namespace IxleTo
                         // Copies as much of the remaining payload as this chunk holds. For a
                         // 300-byte frame with 120 bytes already read and 500 bytes available, 180
                         // bytes are copied and the remaining 320 bytes start the next frame.
-                        num = (UInt64)(m_payload_len - m_payload_bytes_read);
+                        num = m_payload_len - m_payload_bytes_read;
                         i_remaing = (UInt32)Math.Min(ui_byte_buf_count, num);
 
                         if (0 < i_remaing)
