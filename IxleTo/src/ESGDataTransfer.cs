@@ -380,7 +380,7 @@ namespace IxleTo
         {
             NetworkUtilities.ParseHostAndPort(esgConnectionInfo, 0, out esgAddress, out int port);
             if (port == 0)
-                port = 443;
+                port = BlazeSettings.DEFAULT_ESG_PORT;
 
             esgPort = port.ToString();
             WebSocket tempWebSocket = new WebSocket(esgAddress, port);

@@ -26,7 +26,7 @@ namespace IxleTo
             {
                 if (_directConnectionStr != proxyAddressAndPort.ToLower())
                 {
-                    NetworkUtilities.ParseHostAndPort(proxyAddressAndPort, 3128, out string proxyIP, out int proxyPort);
+                    NetworkUtilities.ParseHostAndPort(proxyAddressAndPort, BlazeSettings.DEFAULT_PROXY_PORT, out string proxyIP, out int proxyPort);
                     var proxyUri = new UriBuilder() { Scheme = "http", Host = proxyIP, Port = proxyPort }.Uri;
 
                     var httpWebRequest = (HttpWebRequest)HttpWebRequest.Create("http://" + targetServerIP + ":" + targetPort);

@@ -309,7 +309,7 @@ namespace IxleTo
                             // A non-numeric status throws a FormatException and ends the parse
                             // through the outer catch.
                             err_code = Int32.Parse(value);
-                            if (err_code == 0)
+                            if (err_code == (int)HandshakeErrorCode.Success)
                             {
                                 HandshakeSuceeded = true;
                                 DebuggingEx.VerboseDebugMessage("ESG handshake succeeded ");
