@@ -383,8 +383,7 @@ namespace IxleTo
                 port = BlazeSettings.DEFAULT_ESG_PORT;
 
             esgPort = port.ToString();
-            WebSocket tempWebSocket = new WebSocket(esgAddress, port);
-            return tempWebSocket;
+            return new WebSocket(esgAddress, port);
 
         }
 

@@ -354,8 +354,7 @@ namespace IxleTo
                     bytesRead = await m_proxy_stream.ReadAsync(m_Proxybuffer, 0, m_Proxybuffer.Length);
                     // Decodes the whole 1 MiB buffer, not just bytesRead, so the trace can include
                     // bytes left from earlier reads.
-                    string result = Encoding.UTF8.GetString(m_Proxybuffer);
-                              System.Diagnostics.Trace.WriteLine(result);
+                    System.Diagnostics.Trace.WriteLine(Encoding.UTF8.GetString(m_Proxybuffer));
                     
                     System.Diagnostics.Trace.WriteLine($"ListenLocalSocket: After m_proxy_stream ReadAsync from RDP {bytesRead}");
                     if (DebuggingEx.VerboseDebugging)
