@@ -226,8 +226,8 @@ namespace IxleTo
         public static String Hybi_6_AndAbove_GetResponseSecurityKey(String secKey)
         {
             String magicString    = "258EAFA5-E914-47DA-95CA-C5AB0DC85B11";
-            String stringTojHash  = secKey + magicString;
-            Byte[] bytes          = HTTP.Charset.GetBytes(stringTojHash);
+            String stringToHash   = secKey + magicString;
+            Byte[] bytes          = HTTP.Charset.GetBytes(stringToHash);
             Byte[] responseHash;
 
             using (System.Security.Cryptography.SHA1CryptoServiceProvider sha1 = new System.Security.Cryptography.SHA1CryptoServiceProvider())
@@ -423,10 +423,10 @@ namespace IxleTo
         /// Sends desktop data as one binary frame (opcode 0x02). The payload is copied in after 14
         /// spare bytes, which is room for the largest header, so framing needs no second copy.
         /// </summary>
-        public async Task WriteAsync(byte[] m_RDPbuffer, int bytesRead)
+        public async Task WriteAsync(byte[] rdpBuffer, int bytesRead)
         {
             Buffer wsBuffer = new Buffer((uint)bytesRead + GATEWAY_C2S_DATA_ENCAPSULATION_LENGTH);
-            Array.Copy(m_RDPbuffer, 0, wsBuffer.m_buffer, GATEWAY_C2S_DATA_ENCAPSULATION_LENGTH, bytesRead);
+            Array.Copy(rdpBuffer, 0, wsBuffer.m_buffer, GATEWAY_C2S_DATA_ENCAPSULATION_LENGTH, bytesRead);
             int noffset = (int)GATEWAY_C2S_DATA_ENCAPSULATION_LENGTH;
             int noverallMsgLen = bytesRead;
             // EncapsulateDataForWebsocket takes the frame length from this field, so it must be
@@ -653,10 +653,10 @@ namespace IxleTo
         /// </summary>
         private bool parseESGHandshakeResponse()
         {
-            Handshake myportObject = new Handshake();
-            bool shandshakeresult = myportObject.ParseHandshakeMessage(m_toRDPClientbuffer, 0, positionintoRDPClientbuffer);
+            Handshake handshake = new Handshake();
+            bool handshakeSucceeded = handshake.ParseHandshakeMessage(m_toRDPClientbuffer, 0, positionintoRDPClientbuffer);
             positionintoRDPClientbuffer = 0;       // Now that the buffer has been sent, reset position 
-            return shandshakeresult;
+            return handshakeSucceeded;
         }
 
         /// <summary>
