@@ -139,7 +139,7 @@ namespace IxleTo
                 yield return entry;
         }
 
-        public virtual HTTP.ParseStatus Parse(byte[] handshake_request, int handshake_request_len, bool secured, out string error)
+        public virtual HTTP.ParseStatus Parse(byte[] buffer, int length, bool secured, out string error)
         {
             error = null;
             // A message parses its header once; calling Parse again without clear() fails.
@@ -153,7 +153,7 @@ namespace IxleTo
             // find the blank line that ends the HTTP + headers
             if (GotHeader == false)
             {
-                index = Indexing.IndexOf(handshake_request, HTTP.HeaderTerminator, 0, handshake_request_len);
+                index = Indexing.IndexOf(buffer, HTTP.HeaderTerminator, 0, length);
                 // IndexOf returns -1 when the terminator is absent, and 0 means an empty header;
                 // both are treated as needing more data.
                 if (index == null || index <= 0)
@@ -169,7 +169,7 @@ namespace IxleTo
             {
                 string line;
                 string hdrFieldName = string.Empty;
-                using (var reader = new StringReader(HTTP.Charset.GetString(handshake_request, 0, index.Value)))
+                using (var reader = new StringReader(HTTP.Charset.GetString(buffer, 0, index.Value)))
                 {
                     // The parsed text stops before the terminator, and an empty line also ends the
                     // loop.
