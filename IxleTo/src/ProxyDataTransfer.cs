@@ -153,17 +153,17 @@ namespace IxleTo
                             "*** ListenLocalSocket: After Connect to Proxy");
 
                         var taskToProxy = Task.Run(ReceiveDataOnRDPClient);
-                        var taskTRDP = Task.Run(ReceiveDataFromProxy);
+                        var taskToRDP = Task.Run(ReceiveDataFromProxy);
                         // Returns when either direction stops; 0 means proxy-to-client finished, 1
                         // means client-to-proxy finished. Both connections are then closed, which
                         // ends the other task, before the next client is accepted.
-                        int taskAwait = Task.WaitAny(taskTRDP, taskToProxy);
+                        int taskAwait = Task.WaitAny(taskToRDP, taskToProxy);
                         if (taskAwait == 1 || taskAwait == 0)
                         {
                             DebuggingEx.VerboseDebugMessage("*** taskAwait finished: " + taskAwait);
                         }
                         Terminate("Relay");
-                        Task.WaitAll(taskTRDP, taskToProxy);
+                        Task.WaitAll(taskToRDP, taskToProxy);
                     }
                     catch (Exception exp)
                     {

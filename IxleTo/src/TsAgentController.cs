@@ -204,13 +204,13 @@ internal class TsAgentController
                     }
                     return;
                 case "q": // tsagent requests variable
-                    string m_varName = args.ElementAtOrDefault(2);
+                    string varName = args.ElementAtOrDefault(2);
                     // Only variables named with the RDP_ prefix get an answer; other requests go
                     // unanswered. A missing value is sent as "#NULL#".
-                    if (m_varName?.StartsWith("RDP_") == true)
+                    if (varName?.StartsWith("RDP_") == true)
                     {
-                        string varValue = RdpClient.GetTsAgentVariable(m_varName) ?? "#NULL#";
-                        SendVariable(m_varName, varValue);
+                        string varValue = RdpClient.GetTsAgentVariable(varName) ?? "#NULL#";
+                        SendVariable(varName, varValue);
                     }
                     return;
                 case "S":
