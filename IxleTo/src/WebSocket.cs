@@ -477,17 +477,17 @@ namespace IxleTo
                 {
                     // The reply is gathered in a 100 KiB buffer, and each new chunk is passed to
                     // the incremental parser.
-                    var bytesToRead   = await sslStream.ReadAsync(handshakeMessageResponse, bytesread, handshakeMessageResponse.Length - bytesread, CancellationToken.None);
-                    if (bytesToRead == 0)
+                    var count = await sslStream.ReadAsync(handshakeMessageResponse, bytesread, handshakeMessageResponse.Length - bytesread, CancellationToken.None);
+                    if (count == 0)
                     {
                         // Zero bytes means the peer closed the connection before the reply was
                         // complete.
                         throw new Exception("Socket closed during ESG Handshake");
                     }
-                    Buffer wsBuffer2 = new Buffer((uint)bytesToRead);
-                    Array.Copy(handshakeMessageResponse, bytesread, wsBuffer2.m_buffer, 0, bytesToRead);
-                    bytesread = bytesread + bytesToRead;
-                    UnencapsulateDataFromWebsocket(wsBuffer2, bytesToRead);
+                    Buffer wsBuffer2 = new Buffer((uint)count);
+                    Array.Copy(handshakeMessageResponse, bytesread, wsBuffer2.m_buffer, 0, count);
+                    bytesread = bytesread + count;
+                    UnencapsulateDataFromWebsocket(wsBuffer2, count);
                 }
             }
             catch (Exception r)
