@@ -1,5 +1,3 @@
-using IxleToClientConfiguration;
-
 namespace IxleTo
 {
     /// <summary>

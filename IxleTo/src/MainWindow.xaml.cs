@@ -8,7 +8,6 @@ using System.Windows.Interop;
 using System.Windows.Input;
 using System.Windows.Forms.Integration;
 using Lorsalia.Utilities.Generic;
-using GenericComponents;
 using System.Xml.Linq;
 using System.Windows.Forms;
 using AxMSTSCLib;
