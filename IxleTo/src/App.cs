@@ -405,9 +405,9 @@ namespace IxleTo
 
 		private void RunViaUi()
 		{
-			double num = -1.0;
-			double width = -1.0;
 			double height = -1.0;
+			double width = -1.0;
+			double top = -1.0;
 			double left = -1.0;
 			Current.ShutdownMode = ShutdownMode.OnExplicitShutdown;
 			while (true)
@@ -416,8 +416,8 @@ namespace IxleTo
 				ConfigurationWindow configurationWindow = new ConfigurationWindow(savedSettings);
 				if (width > 0.0)
 				{
-					configurationWindow.Height = num;
-					configurationWindow.Top = height;
+					configurationWindow.Height = height;
+					configurationWindow.Top = top;
 					configurationWindow.Left = left;
 					configurationWindow.Width = width;
 				}
@@ -436,8 +436,8 @@ namespace IxleTo
 				savedSettings.Current.ProxyServer = m_ProxyServer;
 				savedSettings.Current.ProxyUser = m_ProxyUser;
 				savedSettings.Current.ProxyPassword = m_ProxyPassword;
-				num = configurationWindow.Height;
-				height = configurationWindow.Top;
+				height = configurationWindow.Height;
+				top = configurationWindow.Top;
 				left = configurationWindow.Left;
 				width = configurationWindow.Width;
 				IxleToVM ixleToVM = new IxleToVM(savedSettings.Current, IxleTo.MainWindow.VirtualScreenPixels);
