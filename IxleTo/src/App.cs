@@ -253,8 +253,8 @@ namespace IxleTo
 					}
 					blazeSettings = new BlazeSettings();
 					SetDefaultsForCommandLine(blazeSettings);
-					MonitorForRemoteSession useMultiMon = (MonitorForRemoteSession)(m_MultiMon ? 1 : (m_Span ? 2 : 0));
-					MsRdpScreenModeId screenMode = (MsRdpScreenModeId)((!m_FullScreen && !m_Span && !m_MultiMon) ? 1 : 2);
+					MonitorForRemoteSession useMultiMon = m_MultiMon ? MonitorForRemoteSession.UseAll : (m_Span ? MonitorForRemoteSession.SpanAll : MonitorForRemoteSession.Current);
+					MsRdpScreenModeId screenMode = (!m_FullScreen && !m_Span && !m_MultiMon) ? MsRdpScreenModeId.Normal : MsRdpScreenModeId.FullScreen;
 					blazeSettings.FullAddress = m_HostName;
 					blazeSettings.ScreenMode = screenMode;
 					blazeSettings.UseMultiMon = useMultiMon;
