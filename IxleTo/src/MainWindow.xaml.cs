@@ -336,7 +336,7 @@ namespace IxleTo
                 // every SizeChanged during the drag.
                 MainWindowSizeChanged(true);
             }
-            else if (wm == WindowMessage.WM_SYSCOMMAND && (int)wsc == 0xf030)
+            else if (wm == WindowMessage.WM_SYSCOMMAND && wsc == WindowSubCommands.SC_MAXIMIZE)
             {
                 OnMaximize();
                 handled = true;
