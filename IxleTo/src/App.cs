@@ -160,7 +160,7 @@ namespace IxleTo
 				DebuggingEx.VerboseDebugging = m_DebugMode;
 				if (m_UriRegistration != UrlSchemeRegistration.Default)
 				{
-					UriScheme.RegisterUriScheme(m_UriRegistration, "IxleTo", "IxleTo Protocol", Assembly.GetExecutingAssembly().Location, "\"%1\"");
+					UriScheme.RegisterUriScheme(m_UriRegistration, ErdpUriScheme, ErdpFriendlyName, Assembly.GetExecutingAssembly().Location, "\"%1\"");
 					Environment.Exit(0);
 				}
 				string text = null;
@@ -172,11 +172,11 @@ namespace IxleTo
 						throw new ApplicationExceptionNoTranslateNoStack("Cannot specify /v when a blaze file is supplied");
 					}
 					text = commandLineParser.CurrentArguments[0];
-					if (text.StartsWith("IxleTo:", StringComparison.CurrentCultureIgnoreCase))
+					if (text.StartsWith(ErdpUriScheme + ":", StringComparison.CurrentCultureIgnoreCase))
 					{
 						try
 						{
-							string protectedData = text.Substring("IxleTo".Length + 1);
+							string protectedData = text.Substring(ErdpUriScheme.Length + 1);
 							byte[] entropy = Encoding.UTF8.GetBytes("<uri-scheme-entropy>");
 							string[] array = new SimpleEncryptor("<uri-scheme-key>", entropy).DecryptString(protectedData).Split(new char[1] { ';' });
 							if (array.Length != 4 || array[0] != "1")
