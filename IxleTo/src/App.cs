@@ -163,7 +163,7 @@ namespace IxleTo
 					UriScheme.RegisterUriScheme(m_UriRegistration, ErdpUriScheme, ErdpFriendlyName, Assembly.GetExecutingAssembly().Location, "\"%1\"");
 					Environment.Exit(0);
 				}
-				string text = null;
+				string blazeFile = null;
 				string fileContent = null;
 				if (commandLineParser.CurrentArguments.Any())
 				{
@@ -171,12 +171,12 @@ namespace IxleTo
 					{
 						throw new ApplicationExceptionNoTranslateNoStack("Cannot specify /v when a blaze file is supplied");
 					}
-					text = commandLineParser.CurrentArguments[0];
-					if (text.StartsWith(ErdpUriScheme + ":", StringComparison.CurrentCultureIgnoreCase))
+					blazeFile = commandLineParser.CurrentArguments[0];
+					if (blazeFile.StartsWith(ErdpUriScheme + ":", StringComparison.CurrentCultureIgnoreCase))
 					{
 						try
 						{
-							string protectedData = text.Substring(ErdpUriScheme.Length + 1);
+							string protectedData = blazeFile.Substring(ErdpUriScheme.Length + 1);
 							byte[] entropy = Encoding.UTF8.GetBytes("<uri-scheme-entropy>");
 							string[] array = new SimpleEncryptor("<uri-scheme-key>", entropy).DecryptString(protectedData).Split(new char[1] { ';' });
 							if (array.Length != 4 || array[0] != "1")
@@ -211,13 +211,13 @@ namespace IxleTo
 							throw new ApplicationExceptionNoTranslateNoStack("Unable to retrieve settings: " + ex.Message);
 						}
 					}
-					else if (File.Exists(text))
+					else if (File.Exists(blazeFile))
 					{
-						fileContent = File.ReadAllText(text);
+						fileContent = File.ReadAllText(blazeFile);
 					}
 					else
 					{
-						throw new ApplicationExceptionNoTranslateNoStack("\"" + text + "\" not found");
+						throw new ApplicationExceptionNoTranslateNoStack("\"" + blazeFile + "\" not found");
 					}
 					blazeSettings = new BlazeSettings();
 					SetDefaultsForBlazeFile(blazeSettings);
@@ -227,9 +227,9 @@ namespace IxleTo
 					blazeSettings.ProxyServer = m_ProxyServer;
 					blazeSettings.ProxyUser = m_ProxyUser;
 					blazeSettings.ProxyPassword = m_ProxyPassword;
-					if (blazeSettings.WcClient && string.IsNullOrEmpty(m_CheckEvent) && text != null)
+					if (blazeSettings.WcClient && string.IsNullOrEmpty(m_CheckEvent) && blazeFile != null)
 					{
-						text.DeleteFileIfPossible();
+						blazeFile.DeleteFileIfPossible();
 					}
 					if (blazeSettings.BlazePassword == null && !CheckDigitalSignature(blazeSettings))
 					{
@@ -281,7 +281,7 @@ namespace IxleTo
 					}
 					if (blazeSettings.WcClient)
 					{
-						text.DeleteFileIfPossible();
+						blazeFile.DeleteFileIfPossible();
 					}
 				}
 				if (viewModel.LaunchSeamlessInOtherSession())
