@@ -346,11 +346,11 @@ namespace IxleTo
 			{
 				return null;
 			}
-			string text = blazeSettings.AccessPadHost + "_" + blazeSettings.AccessPadUser + "_" + blazeSettings.AccessPadPid;
-			string text2 = "Blaze" + text;
+			string connectionId = blazeSettings.AccessPadHost + "_" + blazeSettings.AccessPadUser + "_" + blazeSettings.AccessPadPid;
+			string pipeName = "Blaze" + connectionId;
 			try
 			{
-				NamedPipeClientStream namedPipeClientStream = new NamedPipeClientStream(text2);
+				NamedPipeClientStream namedPipeClientStream = new NamedPipeClientStream(pipeName);
 				namedPipeClientStream.Connect(1000);
 				return namedPipeClientStream;
 			}
@@ -368,19 +368,19 @@ namespace IxleTo
 			}
 			try
 			{
-				byte[] array;
-				int num;
+				byte[] buffer;
+				int length;
 				using (MemoryStream memoryStream = new MemoryStream())
 				{
 					QDataStreamHelper.Write(memoryStream, 0);
-					int num2 = (int)memoryStream.Length;
+					int headerLength = (int)memoryStream.Length;
 					builder(memoryStream);
-					array = memoryStream.GetBuffer();
-					num = (int)memoryStream.Length;
+					buffer = memoryStream.GetBuffer();
+					length = (int)memoryStream.Length;
 					memoryStream.Seek(0L, SeekOrigin.Begin);
-					QDataStreamHelper.Write(memoryStream, num - num2);
+					QDataStreamHelper.Write(memoryStream, length - headerLength);
 				}
-				m_AccessPadConnection.Write(array, 0, num);
+				m_AccessPadConnection.Write(buffer, 0, length);
 				m_AccessPadConnection.Flush();
 			}
 			catch (Exception ex)
