@@ -478,20 +478,20 @@ namespace IxleTo
 
 		private void ShowException(Exception ex)
 		{
-			string text = TranslationDatabase.Render(ex).Chomp();
+			string message = TranslationDatabase.Render(ex).Chomp();
 			if (!(ex is ApplicationExceptionNoStack) && !(ex is ApplicationExceptionNoTranslateNoStack))
 			{
-				string text2 = "IxleTo-" + DateTime.UtcNow.Ticks + ".log";
+				string logFileName = "IxleTo-" + DateTime.UtcNow.Ticks + ".log";
 				try
 				{
-					File.WriteAllText(Path.Combine(Path.GetTempPath(), text2), "LorlezoRDP: Error at " + DateTime.Now + "\r\n" + TranslationDatabase.Render(ex, null, "en-us", renderStackTrace: true));
-					text = text + "\r\n\r\nSee %TEMP%\\" + text2;
+					File.WriteAllText(Path.Combine(Path.GetTempPath(), logFileName), "LorlezoRDP: Error at " + DateTime.Now + "\r\n" + TranslationDatabase.Render(ex, null, "en-us", renderStackTrace: true));
+					message = message + "\r\n\r\nSee %TEMP%\\" + logFileName;
 				}
 				catch
 				{
 				}
 			}
-			text.MessageBoxForSplashScreen("IxleTo", MessageBoxButton.OK, MessageBoxImage.Hand);
+			message.MessageBoxForSplashScreen("IxleTo", MessageBoxButton.OK, MessageBoxImage.Hand);
 		}
 
 		private string CurrentUserDqn()
