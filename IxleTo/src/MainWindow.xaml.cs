@@ -363,8 +363,8 @@ namespace IxleTo
             // The screen is chosen from the horizontal centre of the window's top edge.
             return Screen.FromPoint(new
                 System.Drawing.Point(
-                    (int)WpfToPixel((int)Left + (int)this.Width / 2),
-                    (int)WpfToPixel(Top)));
+                    WpfToPixel((int)Left + (int)this.Width / 2),
+                    WpfToPixel(Top)));
         }
 
         public System.Drawing.Rectangle CurrentScreenBoundsPixels()
