@@ -178,7 +178,7 @@ namespace IxleTo
 						{
 							string protectedData = blazeFile.Substring(ErdpUriScheme.Length + 1);
 							byte[] entropy = Encoding.UTF8.GetBytes("<uri-scheme-entropy>");
-							string[] array = new SimpleEncryptor("<uri-scheme-key>", entropy).DecryptString(protectedData).Split(new char[1] { ';' });
+							string[] array = new SimpleEncryptor("<uri-scheme-key>", entropy).DecryptString(protectedData).Split(';');
 							if (array.Length != 4 || array[0] != "1")
 							{
 								throw new ApplicationExceptionNoTranslateNoStack("Cannot parse URI scheme invocation. Please update and try again.");
@@ -193,7 +193,7 @@ namespace IxleTo
 							{
 								throw new ApplicationExceptionNoTranslateNoStack("This version of IxleTo is out-of-date.  Please update and try again.");
 							}
-							ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)Delegate.Combine(ServicePointManager.ServerCertificateValidationCallback, new RemoteCertificateValidationCallback(ValidateServerCertficate));
+							ServicePointManager.ServerCertificateValidationCallback += ValidateServerCertficate;
 							using (WebClient webClient = new WebClient())
 							{
 								Uri uri = new Uri(text3);
