@@ -170,7 +170,7 @@ namespace IxleTo.Tests
             var until = DateTime.UtcNow.AddSeconds(5);
             while (!handOver.IsCompleted && DateTime.UtcNow < until)
             {
-                System.Windows.Forms.Application.DoEvents();
+                s_UiThread?.RunQueued();
                 Thread.Sleep(10);
             }
             return handOver.IsCompleted && handOver.Result;
@@ -178,15 +178,51 @@ namespace IxleTo.Tests
 
         private const string SharedSession = "remoteapplicationmode:i:1\r\n" + Shell + "username:s:";
 
+        [ThreadStatic]
+        private static UiThreadContext s_UiThread;
+
+        /// <summary>
+        /// The UI thread's context: Send queues the call and waits until that thread runs it in
+        /// HandOver. (Mono's WinForms context sends to the thread that first made one, which need
+        /// not be this test's.)
+        /// </summary>
+        private sealed class UiThreadContext : SynchronizationContext
+        {
+            private readonly System.Collections.Concurrent.BlockingCollection<Action> m_Queued = new System.Collections.Concurrent.BlockingCollection<Action>();
+
+            public override void Send(SendOrPostCallback d, object state)
+            {
+                Exception failure = null;
+                using (var done = new ManualResetEventSlim())
+                {
+                    m_Queued.Add(() => { try { d(state); } catch (Exception ex) { failure = ex; } done.Set(); });
+                    done.Wait();
+                }
+                if (failure != null)
+                {
+                    throw failure;
+                }
+            }
+
+            public void RunQueued()
+            {
+                while (m_Queued.TryTake(out Action call))
+                {
+                    call();
+                }
+            }
+        }
+
         /// <summary>
         /// A logged-in session whose host hands requests to the thread that logged in, as to the
-        /// program's UI thread: here a WinForms context, which HandOver's DoEvents pumps.
+        /// program's UI thread.
         /// </summary>
         private static void InLoggedInSession(string blaze, Action<RdpController> body)
         {
             var saved = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new System.Windows.Forms.WindowsFormsSynchronizationContext());
             var first = MakeController(blaze);
+            // After the control, whose creation installs Mono's WinForms context on this thread.
+            SynchronizationContext.SetSynchronizationContext(s_UiThread = new UiThreadContext());
             try
             {
                 Control(first).RaiseLoginComplete();
@@ -195,6 +231,7 @@ namespace IxleTo.Tests
             finally
             {
                 first.Dispose();
+                s_UiThread = null;
                 SynchronizationContext.SetSynchronizationContext(saved);
             }
         }
