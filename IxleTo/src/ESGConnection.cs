@@ -21,12 +21,12 @@ namespace IxleTo
         /// </summary>
         static string BuildTripletString(int a)
         {
-            var num = a.ToString().Length;
+            var digitCount = a.ToString().Length;
             var ret = "";
-            if (num >= 1)
+            if (digitCount >= 1)
             {
-                ret = 1.ToString();
-                ret += num.ToString();
+                ret = "1";
+                ret += digitCount.ToString();
                 ret += a;
             }
 
@@ -38,9 +38,9 @@ namespace IxleTo
         {
             // The length is the UTF-8 byte count, not the char count, so the receiver can slice
             // the byte stream; "é" gives length 2.
-            var num = Encoding.UTF8.GetByteCount(a);
+            var byteCount = Encoding.UTF8.GetByteCount(a);
             var ret = "";
-            if (num >= 1)
+            if (byteCount >= 1)
             {
                 #region safe number of digits
                 //#A -> any number, that finishes the description fields, and indicates that the next characters will be the data itself. 
@@ -55,13 +55,13 @@ namespace IxleTo
                 //      112 -> 2 is the length of the data, 1 -> the data length has 1 digit.So total we have 3 characters to represent the data length. 
                 //      After we defined the length for the description using triplet, we send the response as usual.
                 #endregion
-                ret = Math.Floor(Math.Log10(num) + 1).ToString();
+                ret = Math.Floor(Math.Log10(byteCount) + 1).ToString();
                 // For a 120-byte value this yields "3120" then the data; the leading digit count
                 // is derived from log10, so 120 gives 3.
-                ret += num;
+                ret += byteCount;
                 ret += a;
             }
-            else if (num == 0)
+            else if (byteCount == 0)
             {
                 // An empty value is still sent as a triplet with digit count 1 and length 0, so
                 // every field keeps its place. A null string throws before reaching here.

@@ -690,20 +690,20 @@ namespace IxleTo
             }
             else if (m_websocket_total_count <= 65535)
             {
-                Byte[] num     = BitConverter.GetBytes((UInt16)IPAddress.HostToNetworkOrder((Int16)m_websocket_total_count));
+                Byte[] lengthBytes = BitConverter.GetBytes((UInt16)IPAddress.HostToNetworkOrder((Int16)m_websocket_total_count));
                 buffer.m_buffer[m_read_offset - 8] = dataOpCode;
                 buffer.m_buffer[m_read_offset - 7] = 0xfe;
-                System.Buffer.BlockCopy(num, 0, buffer.m_buffer, m_read_offset - 6, num.Length);
+                System.Buffer.BlockCopy(lengthBytes, 0, buffer.m_buffer, m_read_offset - 6, lengthBytes.Length);
                 Array.Clear(buffer.m_buffer, m_read_offset - 4, 4);
                 bytesRead = bytesRead + 8;
                 offset    = m_read_offset - 8;
             }
             else
             {
-                Byte[] num = BitConverter.GetBytes((UInt64)IPAddress.HostToNetworkOrder((Int64)m_websocket_total_count));
+                Byte[] lengthBytes = BitConverter.GetBytes((UInt64)IPAddress.HostToNetworkOrder((Int64)m_websocket_total_count));
                 buffer.m_buffer[0] = dataOpCode;
                 buffer.m_buffer[1] = 0xff;
-                System.Buffer.BlockCopy(num, 0, buffer.m_buffer, 2, num.Length);
+                System.Buffer.BlockCopy(lengthBytes, 0, buffer.m_buffer, 2, lengthBytes.Length);
                 Array.Clear(buffer.m_buffer, 10, 4);
                 bytesRead = bytesRead + m_read_offset;
                 offset = 0;
@@ -721,7 +721,7 @@ namespace IxleTo
             bool bValidProtocolMsg      = true;
             UInt32 ui_byte_buf_idx      = 0;
             UInt32 ui_byte_buf_count    = (UInt32)bytesRead;
-            UInt64 num;
+            UInt64 fieldBytesLeft;
             UInt32 i_remaing;
 
             while (bValidProtocolMsg)
@@ -821,11 +821,11 @@ namespace IxleTo
                         // The extended length may also be split across reads.
                         // m_extended_payload_len_buf_idx records how many of its 2 or 8 bytes have
                         // already been copied.
-                        num = ((UInt64)m_extended_length_num_bytes - m_extended_payload_len_buf_idx);
-                        i_remaing = (UInt32)Math.Min(ui_byte_buf_count, num);
+                        fieldBytesLeft = ((UInt64)m_extended_length_num_bytes - m_extended_payload_len_buf_idx);
+                        i_remaing = (UInt32)Math.Min(ui_byte_buf_count, fieldBytesLeft);
                         System.Buffer.BlockCopy(buffer.m_buffer, (int)ui_byte_buf_idx, m_extended_payload_len_buf, (int)m_extended_payload_len_buf_idx, (int)i_remaing);
 
-                        if (i_remaing == num)
+                        if (i_remaing == fieldBytesLeft)
                         {
                             if (m_extended_length_num_bytes == 2)
                             {
@@ -861,8 +861,8 @@ namespace IxleTo
                         // Copies as much of the remaining payload as this chunk holds. For a
                         // 300-byte frame with 120 bytes already read and 500 bytes available, 180
                         // bytes are copied and the remaining 320 bytes start the next frame.
-                        num = m_payload_len - m_payload_bytes_read;
-                        i_remaing = (UInt32)Math.Min(ui_byte_buf_count, num);
+                        fieldBytesLeft = m_payload_len - m_payload_bytes_read;
+                        i_remaing = (UInt32)Math.Min(ui_byte_buf_count, fieldBytesLeft);
 
                         if (0 < i_remaing)
                         {
@@ -882,7 +882,7 @@ namespace IxleTo
 
                         }
 
-                        if (i_remaing == num)
+                        if (i_remaing == fieldBytesLeft)
                         {
                             // The first complete frame after connecting is the gateway handshake
                             // reply. It is parsed, not forwarded, and clearing the flag ends the
@@ -936,11 +936,11 @@ namespace IxleTo
                     // Consumes the 4-byte mask key in pieces, with the same resume rule as the
                     // extended length.
                     case ParserNextState.ReadMaskingKey:
-                        num = ((UInt32)Hybi_6_AndAbove_MASK_KEY_LEN - m_mask_key_buf_idx);
-                        i_remaing = (UInt32)Math.Min(ui_byte_buf_count, num);
+                        fieldBytesLeft = ((UInt32)Hybi_6_AndAbove_MASK_KEY_LEN - m_mask_key_buf_idx);
+                        i_remaing = (UInt32)Math.Min(ui_byte_buf_count, fieldBytesLeft);
 
                         System.Buffer.BlockCopy(buffer.m_buffer, (int)ui_byte_buf_idx, m_mask_key_buf, (int)m_mask_key_buf_idx, (int)i_remaing);
-                        if (i_remaing == num)
+                        if (i_remaing == fieldBytesLeft)
                         {
                             m_next_state = ParserNextState.ReadPayloadData;
                             ui_byte_buf_count = ui_byte_buf_count - i_remaing;
