@@ -496,19 +496,19 @@ namespace IxleTo
 
 		private string CurrentUserDqn()
 		{
-			string text = null;
+			string userName = null;
 			try
 			{
-				text = UserPrincipal.Current.UserPrincipalName;
-				if (ActiveDirectoryHelper.GetDomainName(text).EqualsInvariantIgnoreCase("lorsalia.com"))
+				userName = UserPrincipal.Current.UserPrincipalName;
+				if (ActiveDirectoryHelper.GetDomainName(userName).EqualsInvariantIgnoreCase("lorsalia.com"))
 				{
-					text = ActiveDirectoryHelper.GetUserName(text) + "@lorsalia.local";
+					userName = ActiveDirectoryHelper.GetUserName(userName) + "@lorsalia.local";
 				}
 			}
 			catch
 			{
 			}
-			return text;
+			return userName;
 		}
 
 		private void SetDefaultsForBlazeFile(BlazeSettings settings)
